@@ -6,6 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.Templates;
+using Avalonia.Controls.Templates;
 using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
@@ -13,14 +14,8 @@ using Avalonia.Styling;
 namespace BrasaVia;
 
 public partial class App : Application {
-    public override void Initialize() {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private partial class CheckBoxThemeFactory {
         public static unsafe object BuildComboBoxTheme(IServiceProvider serviceProvider) {
-            var context = CreateContext(serviceProvider);
-
             var theme = new ControlTheme { TargetType = typeof(ComboBox) };
             // Alpha byte 0x00 makes this fully transparent.
             theme.Add(new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFFu)));
@@ -34,11 +29,9 @@ public partial class App : Application {
             theme.Add(new Setter(Layoutable.MinHeightProperty, 20d));
             theme.Add(new Setter(ComboBox.PlaceholderForegroundProperty, new ImmutableSolidColorBrush(0xFF373737u)));
             theme.Add(new Setter(ScrollViewer.HorizontalScrollBarVisibilityProperty, ScrollBarVisibility.Disabled));
-            // The template content is built per control through BuildRoot with the shared context.
-            theme.Add(new Setter(TemplatedControl.TemplateProperty, new ControlTemplate {
-                Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>(
-                    (nint)(delegate*<IServiceProvider, object>)&BuildRoot, context)
-            }));
+            // The template content is built per control through BuildRoot with the template's name scope.
+            theme.Add(new Setter(TemplatedControl.TemplateProperty,
+                new FuncControlTemplate<ComboBox>((_, scope) => (Control)BuildRoot(scope))));
 
             var nested = new Style { Selector = Selectors.Nesting(null) };
             // Applies to every ComboBox using this theme and overrides the zero border from the
@@ -102,22 +95,6 @@ public partial class App : Application {
             theme.Add(thresholdToggle);
 
             return theme;
-        }
-
-        public static CompiledAvaloniaXaml.XamlIlContext.Context<App> CreateContext(IServiceProvider serviceProvider) {
-            var context = new CompiledAvaloniaXaml.XamlIlContext.Context<App>(
-                serviceProvider,
-                new object[] { CompiledAvaloniaXaml.ag.SingletonHolder.Singleton },
-                "avares://ZENTARIA Tallalin/App.axaml");
-            // RootObject stays unset when there is no provider or it offers no
-            // IRootObjectProvider.
-            if (serviceProvider != null) {
-                object rootProvider = serviceProvider.GetService(typeof(IRootObjectProvider));
-                if (rootProvider != null) {
-                    context.RootObject = (App)((IRootObjectProvider)rootProvider).RootObject;
-                }
-            }
-            return context;
         }
     }
 }

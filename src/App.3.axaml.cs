@@ -10,6 +10,7 @@ using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
@@ -22,11 +23,8 @@ namespace BrasaVia
     {
         private partial class CheckBoxThemeFactory
         {
-            public static object BuildRoot(IServiceProvider e)
+            public static object BuildRoot(INameScope nameScope)
             {
-                var context = CreateContext(e);
-                var nameScope = context.AvaloniaNameScope;
-
                 var border = new Border();
                 border.Name = "border";
                 nameScope.Register("border", border);
@@ -66,6 +64,18 @@ namespace BrasaVia
                 ApplyBinding(selection, ContentControl.VerticalContentAlignmentProperty, new TemplateBinding(ComboBox.VerticalContentAlignmentProperty));
                 ApplyBinding(selection, ContentControl.ContentProperty, new TemplateBinding(ComboBox.SelectionBoxItemProperty));
                 ApplyBinding(selection, ContentControl.ContentTemplateProperty, new TemplateBinding(ItemsControl.ItemTemplateProperty));
+                ApplyBinding(selection, Visual.IsVisibleProperty, new TemplateBinding(ComboBox.IsEditableProperty) { Converter = BoolConverters.Not });
+
+                // An editable box takes typed text here, in place of the selection view.
+                var editable = new TextBox();
+                grid.Children.Add(editable);
+                editable.Name = "PART_EditableTextBox";
+                nameScope.Register("PART_EditableTextBox", editable);
+                editable.SetValue(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFF), BindingPriority.Template);
+                editable.SetValue(TemplatedControl.BorderThicknessProperty, new Thickness(0), BindingPriority.Template);
+                ApplyBinding(editable, TemplatedControl.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty));
+                ApplyBinding(editable, Visual.IsVisibleProperty, new TemplateBinding(ComboBox.IsEditableProperty));
+                ApplyBinding(editable, TextBox.TextProperty, new TemplateBinding(ComboBox.TextProperty) { Mode = BindingMode.TwoWay });
 
                 var toggle = new ToggleButton();
                 grid.Children.Add(toggle);

@@ -97,10 +97,10 @@ public partial class App : Application
             border.SetValue(Layoutable.WidthProperty, 19.0, BindingPriority.Template);
             border.SetValue(Layoutable.HeightProperty, 19.0, BindingPriority.Template);
             border.SetValue(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center, BindingPriority.Template);
-            border.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
-            border.Bind(Border.BorderBrushProperty, new TemplateBinding(TemplatedControl.BorderBrushProperty));
-            border.Bind(Border.BorderThicknessProperty, new TemplateBinding(TemplatedControl.BorderThicknessProperty));
-            border.Bind(Border.CornerRadiusProperty, new TemplateBinding(TemplatedControl.CornerRadiusProperty));
+            ApplyBinding(border, Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
+            ApplyBinding(border, Border.BorderBrushProperty, new TemplateBinding(TemplatedControl.BorderBrushProperty));
+            ApplyBinding(border, Border.BorderThicknessProperty, new TemplateBinding(TemplatedControl.BorderThicknessProperty));
+            ApplyBinding(border, Border.CornerRadiusProperty, new TemplateBinding(TemplatedControl.CornerRadiusProperty));
 
             Panel panel = new Panel();
             border.Child = panel;
@@ -140,18 +140,18 @@ public partial class App : Application
             contentPresenter.SetValue(Grid.ColumnProperty, 1, BindingPriority.Template);
             // Padding becomes the label's margin. With Padding at (4,0,0,0), the label sits 4
             // units right of the box.
-            contentPresenter.Bind(Layoutable.MarginProperty, new TemplateBinding(TemplatedControl.PaddingProperty));
-            contentPresenter.Bind(Layoutable.HorizontalAlignmentProperty, new TemplateBinding(ContentControl.HorizontalContentAlignmentProperty));
-            contentPresenter.Bind(Layoutable.VerticalAlignmentProperty, new TemplateBinding(ContentControl.VerticalContentAlignmentProperty));
-            contentPresenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
-            contentPresenter.Bind(ContentPresenter.ContentTemplateProperty, new TemplateBinding(ContentControl.ContentTemplateProperty));
+            ApplyBinding(contentPresenter, Layoutable.MarginProperty, new TemplateBinding(TemplatedControl.PaddingProperty));
+            ApplyBinding(contentPresenter, Layoutable.HorizontalAlignmentProperty, new TemplateBinding(ContentControl.HorizontalContentAlignmentProperty));
+            ApplyBinding(contentPresenter, Layoutable.VerticalAlignmentProperty, new TemplateBinding(ContentControl.VerticalContentAlignmentProperty));
+            ApplyBinding(contentPresenter, ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
+            ApplyBinding(contentPresenter, ContentPresenter.ContentTemplateProperty, new TemplateBinding(ContentControl.ContentTemplateProperty));
             // With null Content the presenter is hidden and takes no space, so the 4 unit margin
             // does not widen a box that has no label.
-            contentPresenter.Bind(Visual.IsVisibleProperty, new TemplateBinding(ContentControl.ContentProperty) { Converter = ObjectConverters.IsNotNull });
+            ApplyBinding(contentPresenter, Visual.IsVisibleProperty, new TemplateBinding(ContentControl.ContentProperty) { Converter = ObjectConverters.IsNotNull });
             contentPresenter.SetValue(ContentPresenter.RecognizesAccessKeyProperty, true, BindingPriority.Template);
             // Passes the control's Foreground down as the inherited text colour, so text content
             // uses the same colour.
-            contentPresenter.Bind(TextElement.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty));
+            ApplyBinding(contentPresenter, TextElement.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty));
 
             return grid;
         }

@@ -86,7 +86,7 @@ public partial class App : Application
                     new ColumnDefinition(new GridLength(1, GridUnitType.Star))
                 }
             };
-            grid.Bind(Panel.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
+            ApplyBinding(grid, Panel.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
 
             var border = new Ellipse
             {
@@ -144,8 +144,8 @@ public partial class App : Application
                 FontWeight = FontWeight.Bold
             };
             Grid.SetColumn(contentPresenter, 1);
-            contentPresenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
-            contentPresenter.Bind(ContentPresenter.ContentTemplateProperty, new TemplateBinding(ContentControl.ContentTemplateProperty));
+            ApplyBinding(contentPresenter, ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
+            ApplyBinding(contentPresenter, ContentPresenter.ContentTemplateProperty, new TemplateBinding(ContentControl.ContentTemplateProperty));
             scope.Register("PART_ContentPresenter", contentPresenter);
             grid.Children.Add(contentPresenter);
 

@@ -1,6 +1,5 @@
 using System.IO;
 using BrasaVia.Models.Common;
-using BrasaVia.Models.Devices;
 using BrasaVia.Models.Localization;
 using BrasaVia.Utilities.Startup;
 using System;
@@ -12,19 +11,24 @@ using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Avalonia.Themes.Simple;
 using Avalonia.Threading;
-using BrasaVia.Views;
 
 namespace BrasaVia;
 
 public partial class App : Application
 {
+    private Theme? theme;
+    private MenuDataModel menu = new MenuDataModel();
+
     public override void Initialize()
     {
+        // Applies the theme, styles and brushes from App.axaml to this application.
+        AvaloniaXamlLoader.Load(this);
         CrashDiagnostics.Install();
         BootDiagnostics.Info("app init");
         // The runtime assets are copied before either path below is resolved, so the existence
@@ -621,9 +625,9 @@ public partial class App : Application
         // Control themes are registered as deferred entries, so each one is built only when a
         // control of that type first looks it up.
         ResourceDictionary resources = new ResourceDictionary();
-        resources.AddDeferred(typeof(ComboBox), _ => BuildComboBoxTheme());
-        resources.AddDeferred(typeof(CheckBox), _ => BuildCheckBoxTheme());
-        resources.AddDeferred(typeof(RadioButton), _ => BuildRadioButtonTheme());
+        resources.AddDeferred(typeof(ComboBox), provider => CheckBoxThemeFactory.BuildComboBoxTheme(provider!));
+        resources.AddDeferred(typeof(CheckBox), provider => CheckBoxThemeFactory.BuildCheckBoxTheme(provider!));
+        resources.AddDeferred(typeof(RadioButton), provider => CheckBoxThemeFactory.BuildRadioButtonTheme(provider!));
         resources.AddDeferred(typeof(ScrollBar), _ => BuildScrollBarTheme());
         // Resources is assigned before the brush keys are added. The adds go into the same
         // dictionary instance, so the brushes are still available.
@@ -654,4 +658,31 @@ public partial class App : Application
     /// transparent brush.
     /// </summary>
     private static IBrush SolidBrush(uint color) => new ImmutableSolidColorBrush(color);
+
+    /// <summary>
+    /// Sizes and background only: the templates of both orientations come from App.axaml's
+    /// ScrollBar styles.
+    /// </summary>
+    private static ControlTheme BuildScrollBarTheme()
+    {
+        ControlTheme theme = new ControlTheme(typeof(ScrollBar));
+        theme.Add(new Setter(TemplatedControl.BackgroundProperty, SolidBrush(0xFF373737)));
+        Style vertical = new Style(x => x.Nesting().Class(":vertical"));
+        vertical.Add(new Setter(Layoutable.WidthProperty, 10d));
+        theme.Add(vertical);
+        Style horizontal = new Style(x => x.Nesting().Class(":horizontal"));
+        horizontal.Add(new Setter(Layoutable.HeightProperty, 10d));
+        theme.Add(horizontal);
+        return theme;
+    }
+
+    private static IBrush BuildThemeControlHighBrush() => SolidBrush(0xFF555555);
+
+    private static IBrush BuildThemeAccentBrush4() => SolidBrush(0xFFF9A825);
+
+    private static IBrush BuildThemeControlHighlightMidBrush() => SolidBrush(0xFF646464);
+
+    private static IBrush BuildThemeAccentBrush3() => SolidBrush(0xFFF9A825);
+
+    private static IBrush BuildThemeAccentBrush2() => SolidBrush(0xFFF9A825);
 }

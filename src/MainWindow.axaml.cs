@@ -11,11 +11,111 @@ using System.ComponentModel;
 
 using BrasaVia.library;
 using BrasaVia.Properties;
+using Avalonia.Threading;
+using System.IO.Ports;
+using Modbus;
 
 namespace BrasaVia
 {
     public partial class MainWindow : Window
     {
+        // The device list file: every device's connection profile and the selected index.
+        private const string FILE_DEV = "Devices.json";
+        // Read-only flag of the factory number parameter.
+        private const bool USER_VERS = true;
+
+        // Group base addresses: a parameter's address is its group plus its position in ParamsAdd.
+        private readonly ushort[] arSensorInput = { 0x1000, 0x1100, 0x1200, 0x1300 };
+        private readonly ushort[] arSensorRegs = { 0x2000, 0x2100, 0x2200, 0x2300 };
+
+        private readonly ConnectCFGViewModel _viewModel = new ConnectCFGViewModel();
+        private readonly modbus mb;
+        private readonly Dictionary<int, ConnectionProfile> deviceProfiles = new Dictionary<int, ConnectionProfile>();
+        private readonly object deviceProfilesFileSync = new object();
+        private readonly fCalibrate Calibrate;
+        private BackgroundWorker worker = null!;
+        private DispatcherTimer timer = null!;
+        private DispatcherTimer dyn_timer = null!;
+        private DispatcherTimer led_timer = null!;
+        private IBrush tColorLed = Brushes.Gray;
+
+        public int tDev;
+        public List<Tallalin> tTallalin = new List<Tallalin>();
+        public int tTabs;
+        // Decimals per channel: column 0 in the sensor's unit, column 1 in mg/m3.
+        public int[,] diskret;
+        public Code tCode;
+        public ushort tCalibVal;
+        public bool setCalib;
+        public bool stopCurrentOutputTest;
+
+        private ushort group_read, group_write;
+        private WorkMode tMode;
+        private GasCalibrationStage gasCalibrationStage;
+        private string err_string = string.Empty, DebugStr = string.Empty, pendingPortName = string.Empty;
+        private int? connectedDeviceIndex, confirmedAddressForUi, confirmedBaudIndexForUi;
+        private int initialChannelStatusReadAttempts, pendingDataBits, pendingReadTimeout, pendingWriteTimeout,
+            pendingPreviousAddress, pendingPreviousBaud, pendingPreviousBaudIndex, pendingTargetAddress,
+            pendingTargetBaud, pendingTargetBaudIndex;
+        private Parity pendingParity;
+        private StopBits pendingStopBits;
+        private bool bConn, deviceSwitchInProgress, disconnectInProgress, disconnectRequested,
+            connectionSettingsVisible, needRefreshMain, needRefreshDyn, needRefreshChannelStatus, needReadFinish,
+            needRefreshAdv, needRefreshBase, needSetDiscretMg, readGroup, readGazName, readAll, readDyn,
+            readSensInp, writeGroup, setWMode, setUnit, reportGroupReadCompletion, fullRefreshPending,
+            fullRefreshRunning, initialConnectionReadPending, initialChannelStatusRead, triedDefaultAddress,
+            switchingDevice, gasCalibrationSessionActive, calibrationCommandSucceeded,
+            calibrationCommandWasGasCancel, calibrationCommandWasGasStart, calibrationCommandWasTestStart,
+            calibrationCommandWasTestStop, calibrationSaveWasAcknowledged, calibrationWriteWorkerStarted,
+            networkSettingsWritePending, networkWriteWorkerStarted, pendingAddressChange, pendingSpeedChange,
+            pendingConnectionLost, pendingNetworkVerified, cbBLEValue, tColorPos;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            // Tunnelling, so a press on any button still closes an open sidebar menu.
+            AddHandler(PointerPressedEvent, SidebarMenuOutsidePressed, RoutingStrategies.Tunnel);
+            DataContext = _viewModel;
+            mb = new modbus();
+            tTallalin.Add(new Tallalin());
+            diskret = new int[4, 2];
+            Calibrate = new fCalibrate();
+        }
+
+        /// <summary>
+        /// The load path, run by App once the window has opened.
+        /// </summary>
+        public void resetControl()
+        {
+            MainForm_Loaded(this, new RoutedEventArgs());
+        }
+
+        /// <summary>
+        /// The startup manager of the serial bring-up is the window itself.
+        /// </summary>
+        public MainWindow LogicManager => this;
+
+        /// <summary>
+        /// Connects the selected device at start when its profile names a port.
+        /// </summary>
+        public void StartupManager_Initializing()
+        {
+            if (deviceProfiles.TryGetValue(tDev, out ConnectionProfile? profile) && !string.IsNullOrWhiteSpace(profile.Port))
+                ConnectSelectedDevice();
+        }
+
+        /// <summary>
+        /// Refreshes the port list; the typed or selected port is kept.
+        /// </summary>
+        private void cbPort_PP(object? sender, EventArgs? e)
+        {
+            string selected = _viewModel.SelectedPort;
+            _viewModel.PortList.Clear();
+            foreach (string port in SerialPort.GetPortNames())
+                _viewModel.PortList.Add(port);
+            _viewModel.SelectedPort = selected;
+        }
+
         private bool EnsureServiceModeForWrite()
         {
             // A gas calibration session has already switched the device into service mode. Writing

@@ -10,9 +10,7 @@ using Avalonia.Threading;
 using System.Threading;
 using System.Threading.Tasks;
 using BrasaVia.library;
-using static BrasaVia.library.History;
 using System.IO.Ports;
-using Modbus.Device;
 using Avalonia.Media.Imaging;
 
 namespace BrasaVia
