@@ -415,6 +415,7 @@ namespace BrasaVia
                         return;
                     }
                     printLog("Отключение", Brushes.Gold);
+                    ShowUnconnectedChannelTabs();
                 }
                 finally
                 {

@@ -905,7 +905,7 @@ namespace BrasaVia.library
         {
             Thread.Sleep(100);
             short[] val = new short[20];
-            if (!mb.SendFc3(Adress, 0x0120, 14, ref val, 0x04, "Состояние каналов:")) return false;
+            if (!mb.SendFc3(Adress, 0x0120, 15, ref val, 0x04, "Состояние каналов:")) return false;
 
             string[] state = new string[4];
             double[] concSensor = new double[4];

@@ -1,13 +1,18 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
 using BrasaVia.Utilities.Startup;
 
 namespace BrasaVia.Tests;
 
 /// <summary>
-/// Opens the main window the way App does after the framework has started, with no settings file
-/// and no device list from an earlier test.
+/// Opens the main window the way App does after the framework has started, with no device list
+/// from an earlier test, and drives it as a user does.
 /// </summary>
 internal static class Harness
 {
@@ -16,15 +21,42 @@ internal static class Harness
         File.Delete("Settings.json");
         File.Delete("Devices.json");
         if (port != null)
-            new Properties.Settings { lastCom = port }.SaveSettings();
+            new Properties.Settings { lastCom = port, readTimeOut = 300, writeTimeOut = 300 }.SaveSettings();
         MainWindow window = new MainWindow();
         InitializationManager.EnsureSettingsFile(window);
         window.Show();
         window.resetControl();
         window.LogicManager.StartupManager_Initializing();
+        Pump();
         return window;
     }
 
+    public static T Control<T>(this Window window, string name) where T : Control =>
+        window.FindControl<T>(name) ?? throw new InvalidOperationException("no control " + name);
+
+    public static void Click(this Window window, string name) =>
+        window.Control<Button>(name).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
     public static string[] LogLines(this MainWindow window) =>
-        window.FindControl<StackPanel>("log")!.Children.OfType<SelectableTextBlock>().Select(t => t.Text ?? string.Empty).ToArray();
+        window.Control<StackPanel>("log").Children.OfType<SelectableTextBlock>().Select(t => t.Text ?? string.Empty).ToArray();
+
+    /// <summary>
+    /// Runs the UI thread's work (worker reports, timers, posted jobs) until the condition holds.
+    /// </summary>
+    public static void WaitUntil(this Window window, Func<bool> condition, int seconds = 30)
+    {
+        Stopwatch clock = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (clock.Elapsed.TotalSeconds > seconds)
+                throw new TimeoutException("the window did not get there in time");
+            Pump();
+            Thread.Sleep(20);
+        }
+    }
+
+    public static void WaitForLog(this MainWindow window, string text, int seconds = 30) =>
+        window.WaitUntil(() => window.LogLines().Any(line => line.Contains(text)), seconds);
+
+    public static void Pump() => Dispatcher.UIThread.RunJobs();
 }

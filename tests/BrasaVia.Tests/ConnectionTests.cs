@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Ports;
+using System.Linq;
+using System.Threading;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Modbus;
+using Xunit;
+
+namespace BrasaVia.Tests;
+
+public class ConnectionTests
+{
+    [AvaloniaFact]
+    public void StartReadsGasNamesUnitsAndParameters_StopRestoresPlaceholders()
+    {
+        using DeviceStandIn device = new DeviceStandIn(new Dictionary<int, int> { [0x2008] = 200 });
+        MainWindow window = Harness.OpenWindow(device.Port);
+        window.WaitForLog("Все параметры успешно считаны");
+
+        Assert.Equal(new[] { "CH4", "O2", "H2S" }, Enumerable.Range(0, 3).Select(i => window.Control<Button>("btn_Sensor" + i).Content));
+        Assert.False(window.Control<Button>("btn_Sensor3").IsVisible);
+        Assert.Equal("%НКПР", window.Control<Label>("l_unit0").Content);
+        Assert.Equal("20.0", window.Control<TextBox>("ipt_Threshold1").Text);
+        Assert.Equal("Стоп", window.Control<Button>("btnStart").Content);
+
+        window.Click("btnStart");
+        window.WaitForLog("Отключение");
+        Assert.Equal("Старт", window.Control<Button>("btnStart").Content);
+        Assert.Equal("CO", window.Control<Button>("btn_Sensor3").Content);
+        Assert.True(window.Control<Button>("btn_Sensor3").IsVisible);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Monitoring_ShowsScaledConcentrations_AndTheFaultMark()
+    {
+        using DeviceStandIn device = new DeviceStandIn(input: new Dictionary<int, int>
+        {
+            [0x0121] = 0, [0x0122] = 15,        // CH4 1.5 (one decimal)
+            [0x0161] = 0, [0x0162] = 1234,      // H2S 12.34 mg/m3 (two mg/m3 decimals)
+            [0x010F] = 0x0001,                  // an error bit
+        });
+        MainWindow window = Harness.OpenWindow(device.Port);
+        window.WaitForLog("Все параметры успешно считаны");
+        window.WaitUntil(() => window.Control<TextBlock>("errImg").IsVisible);
+
+        Assert.Equal("1.5", window.Control<TextBlock>("tb_mon0").Text);
+        Assert.Equal("12.34", window.Control<TextBlock>("tb_mon2").Text);
+        Assert.Equal("мг/м³", window.Control<Label>("l_unitMon2").Content);
+        Assert.Equal("1.5", window.Control<TextBlock>("tbConc").Text);
+        Assert.NotEmpty(window.Control<StackPanel>("logState").Children);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void StartOnAMissingPort_LogsTheOpenErrorAndKeepsStart()
+    {
+        MainWindow window = Harness.OpenWindow("/tmp/no-such-port");
+
+        Assert.Contains(window.LogLines(), line => line.Contains("Ошибка открытия /tmp/no-such-port"));
+        Assert.Equal("Старт", window.Control<Button>("btnStart").Content);
+        Assert.True(window.Control<Button>("btnStart").IsEnabled);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void StartOnASilentDevice_EndsInConnectionFailed()
+    {
+        using DeviceStandIn device = new DeviceStandIn(new Dictionary<int, int> { [0x0003] = 0x0203 });
+        MainWindow window = Harness.OpenWindow(device.Port);
+        window.WaitForLog("Подключение не удалось", 60);
+
+        Assert.Contains(window.OwnedWindows, w => w is dialog);
+        Assert.Equal("Старт", window.Control<Button>("btnStart").Content);
+        window.Close();
+    }
+
+    [Fact]
+    public void Modbus_ReportsAnExceptionReply()
+    {
+        using DeviceStandIn device = new DeviceStandIn();
+        modbus mb = new modbus();
+        Assert.True(mb.Open(device.Port, 9600, 8, Parity.None, StopBits.One, 500, 500));
+        short[] values = new short[1];
+
+        Assert.False(mb.SendFc3(1, 0, 1, ref values, 7, "test"));
+        Assert.Contains("Прибор вернул ошибку Modbus 1", mb.modbusStatus);
+        mb.Close();
+    }
+
+    [Fact]
+    public void Modbus_RefusesAReplyWithABadCrc()
+    {
+        // A socat pair with the test itself answering on the other end.
+        string dir = Directory.CreateTempSubdirectory("brasavia").FullName;
+        using System.Diagnostics.Process socat = System.Diagnostics.Process.Start("socat",
+            $"pty,raw,echo=0,link={dir}/dev pty,raw,echo=0,link={dir}/app");
+        for (int n = 0; n < 100 && !File.Exists(dir + "/dev"); n++)
+            Thread.Sleep(50);
+        using SerialPort peer = new SerialPort(dir + "/dev", 9600);
+        peer.Open();
+        modbus mb = new modbus();
+        Assert.True(mb.Open(dir + "/app", 9600, 8, Parity.None, StopBits.One, 500, 500));
+        Thread answer = new Thread(() =>
+        {
+            byte[] request = new byte[8];
+            for (int read = 0; read < 8;)
+                read += peer.Read(request, read, 8 - read);
+            peer.Write(new byte[] { 1, 3, 2, 0x12, 0x34, 0x00, 0x00 }, 0, 7);
+        });
+        answer.Start();
+        short[] values = new short[1];
+
+        Assert.False(mb.SendFc3(1, 3, 1, ref values, 3, "test"));
+        Assert.Contains("CRC", mb.modbusStatus);
+        answer.Join();
+        mb.Close();
+        socat.Kill();
+    }
+}
