@@ -77,7 +77,6 @@ namespace BrasaVia
             {
                 needRefreshChannelStatus = false;
                 RefreshSensorAvailability();
-                cbBLE.IsChecked = tTallalin[tDev].BLEMode;
             }
             if (needRefreshDyn && !initialConnectionReadPending)
             {
@@ -604,29 +603,7 @@ namespace BrasaVia
             error = string.Empty;
             if (this.FindControl<Control>(tTallalin[tDev].lParams[index].editname) is TextBox textBox)
             {
-                string text;
-                switch (tTallalin[tDev].lParams[index].editname)
-                {
-                    // The hysteresis and delay fields are read crosswise. The parameter bound to
-                    // ipt_Hysteresis1 takes its text from ipt_Hysteresis2 and the reverse, and the
-                    // delay pair does the same. Keep this swap in step with how the editnames are
-                    // bound.
-                    case "ipt_Hysteresis1":
-                        text = ipt_Hysteresis2.Text ?? string.Empty;
-                        break;
-                    case "ipt_Hysteresis2":
-                        text = ipt_Hysteresis1.Text ?? string.Empty;
-                        break;
-                    case "ipt_Delay1":
-                        text = ipt_Delay2.Text ?? string.Empty;
-                        break;
-                    case "ipt_Delay2":
-                        text = ipt_Delay1.Text ?? string.Empty;
-                        break;
-                    default:
-                        text = textBox.Text ?? string.Empty;
-                        break;
-                }
+                string text = textBox.Text ?? string.Empty;
                 if (!TryParseInputNumber(text, out double value))
                 {
                     error = $"Поле «{tTallalin[tDev].lParams[index].title}» содержит некорректное число: «{text}». " +

@@ -96,30 +96,13 @@ public class ConnectionTests
     [Fact]
     public void Modbus_RefusesAReplyWithABadCrc()
     {
-        // A socat pair with the test itself answering on the other end.
-        string dir = Directory.CreateTempSubdirectory("brasavia").FullName;
-        using System.Diagnostics.Process socat = System.Diagnostics.Process.Start("socat",
-            $"pty,raw,echo=0,link={dir}/dev pty,raw,echo=0,link={dir}/app");
-        for (int n = 0; n < 100 && !File.Exists(dir + "/dev"); n++)
-            Thread.Sleep(50);
-        using SerialPort peer = new SerialPort(dir + "/dev", 9600);
-        peer.Open();
+        using ScriptedPeer peer = new ScriptedPeer(_ => new byte[] { 1, 3, 2, 0x12, 0x34, 0x00, 0x00 });
         modbus mb = new modbus();
-        Assert.True(mb.Open(dir + "/app", 9600, 8, Parity.None, StopBits.One, 500, 500));
-        Thread answer = new Thread(() =>
-        {
-            byte[] request = new byte[8];
-            for (int read = 0; read < 8;)
-                read += peer.Read(request, read, 8 - read);
-            peer.Write(new byte[] { 1, 3, 2, 0x12, 0x34, 0x00, 0x00 }, 0, 7);
-        });
-        answer.Start();
+        Assert.True(mb.Open(peer.Port, 9600, 8, Parity.None, StopBits.One, 500, 500));
         short[] values = new short[1];
 
         Assert.False(mb.SendFc3(1, 3, 1, ref values, 3, "test"));
         Assert.Contains("CRC", mb.modbusStatus);
-        answer.Join();
         mb.Close();
-        socat.Kill();
     }
 }

@@ -79,12 +79,12 @@ internal sealed class DeviceStandIn : IDisposable
     }
 
     /// <summary>
-    /// The holding registers the program has written, the last write winning, taken from the requests
-    /// of functions 6 and 16 in the stand-in's log.
+    /// The holding registers the program has written, in order, from the requests of functions 6
+    /// and 16 in the stand-in's log.
     /// </summary>
-    public Dictionary<int, int> Written()
+    public List<(int Register, int Value)> Writes()
     {
-        Dictionary<int, int> written = new Dictionary<int, int>();
+        List<(int, int)> writes = new List<(int, int)>();
         foreach (string line in Log)
         {
             string[] parts = line.Split(' ');
@@ -93,11 +93,22 @@ internal sealed class DeviceStandIn : IDisposable
             byte[] f = parts.Skip(2).Select(p => Convert.ToByte(p, 16)).ToArray();
             int start = f[2] << 8 | f[3];
             if (f[1] == 6)
-                written[start] = f[4] << 8 | f[5];
+                writes.Add((start, f[4] << 8 | f[5]));
             else if (f[1] == 16)
                 for (int k = 0; k < (f[4] << 8 | f[5]); k++)
-                    written[start + k] = f[7 + 2 * k] << 8 | f[8 + 2 * k];
+                    writes.Add((start + k, f[7 + 2 * k] << 8 | f[8 + 2 * k]));
         }
+        return writes;
+    }
+
+    /// <summary>
+    /// The last value written to each holding register.
+    /// </summary>
+    public Dictionary<int, int> Written()
+    {
+        Dictionary<int, int> written = new Dictionary<int, int>();
+        foreach ((int register, int value) in Writes())
+            written[register] = value;
         return written;
     }
 

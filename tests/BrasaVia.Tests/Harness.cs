@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using BrasaVia.Utilities.Startup;
 
@@ -37,6 +38,13 @@ internal static class Harness
     public static void Click(this Window window, string name) =>
         window.Control<Button>(name).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
+    /// <summary>
+    /// Clicks the button with this text inside the control.
+    /// </summary>
+    public static void ClickText(this Control root, string text) =>
+        root.GetLogicalDescendants().OfType<Button>()
+            .First(b => b.Content as string == text).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
     public static string[] LogLines(this MainWindow window) =>
         window.Control<StackPanel>("log").Children.OfType<SelectableTextBlock>().Select(t => t.Text ?? string.Empty).ToArray();
 
@@ -51,12 +59,19 @@ internal static class Harness
             if (clock.Elapsed.TotalSeconds > seconds)
                 throw new TimeoutException("the window did not get there in time");
             Pump();
-            Thread.Sleep(20);
         }
     }
 
     public static void WaitForLog(this MainWindow window, string text, int seconds = 30) =>
         window.WaitUntil(() => window.LogLines().Any(line => line.Contains(text)), seconds);
 
-    public static void Pump() => Dispatcher.UIThread.RunJobs();
+    /// <summary>
+    /// Runs the dispatcher loop for a moment, timers included.
+    /// </summary>
+    public static void Pump()
+    {
+        DispatcherFrame frame = new DispatcherFrame();
+        DispatcherTimer.RunOnce(() => frame.Continue = false, TimeSpan.FromMilliseconds(20));
+        Dispatcher.UIThread.PushFrame(frame);
+    }
 }

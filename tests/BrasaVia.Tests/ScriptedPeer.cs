@@ -1,0 +1,84 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Ports;
+using System.Threading;
+
+namespace BrasaVia.Tests;
+
+/// <summary>
+/// The far end of a socat pair answered by the test itself: each request frame goes to answer,
+/// and the bytes it returns (none for null) go back. For replies the stand-in never gives.
+/// </summary>
+internal sealed class ScriptedPeer : IDisposable
+{
+    private readonly string dir = Directory.CreateTempSubdirectory("brasavia").FullName;
+    private readonly Process socat;
+    private readonly SerialPort peer;
+    private readonly Thread thread;
+    private volatile bool stopping;
+
+    public string Port => Path.Combine(dir, "app");
+
+    public ScriptedPeer(Func<byte[], byte[]?> answer)
+    {
+        socat = Process.Start("socat", $"pty,raw,echo=0,link={dir}/dev pty,raw,echo=0,link={Port}");
+        for (int n = 0; n < 100 && !(File.Exists(Port) && File.Exists(dir + "/dev")); n++)
+            Thread.Sleep(50);
+        peer = new SerialPort(dir + "/dev", 9600) { ReadTimeout = 100 };
+        peer.Open();
+        thread = new Thread(() =>
+        {
+            while (!stopping)
+            {
+                byte[] head = Read(7);
+                if (head.Length == 0)
+                    continue;
+                int length = head[1] == 16 ? 9 + head[6] : 8;
+                byte[] rest = Read(length - 7);
+                byte[] frame = new byte[length];
+                head.CopyTo(frame, 0);
+                rest.CopyTo(frame, 7);
+                byte[]? reply = answer(frame);
+                if (reply != null)
+                    peer.Write(reply, 0, reply.Length);
+            }
+        });
+        thread.Start();
+    }
+
+    private byte[] Read(int count)
+    {
+        byte[] bytes = new byte[count];
+        for (int read = 0; read < count && !stopping;)
+        {
+            try { read += peer.Read(bytes, read, count - read); }
+            catch (TimeoutException) { if (read == 0 && count == 7) return Array.Empty<byte>(); }
+        }
+        return bytes;
+    }
+
+    /// <summary>
+    /// The body followed by its Modbus CRC, low byte first.
+    /// </summary>
+    public static byte[] WithCrc(params byte[] body)
+    {
+        byte[] frame = new byte[body.Length + 2];
+        body.CopyTo(frame, 0);
+        byte[] crc = new byte[2];
+        new Modbus.modbus().GetCRC(frame, ref crc);
+        frame[^2] = crc[0];
+        frame[^1] = crc[1];
+        return frame;
+    }
+
+    public void Dispose()
+    {
+        stopping = true;
+        thread.Join();
+        peer.Dispose();
+        socat.Kill();
+        socat.Dispose();
+        Directory.Delete(dir, true);
+    }
+}
