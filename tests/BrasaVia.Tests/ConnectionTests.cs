@@ -4,7 +4,10 @@ using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Threading;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -54,6 +57,12 @@ public class ConnectionTests
         Assert.Equal("мг/м³", window.Control<Label>("l_unitMon2").Content);
         Assert.Equal("1.5", window.Control<TextBlock>("tbConc").Text);
         Assert.NotEmpty(window.Control<StackPanel>("logState").Children);
+
+        TextBlock errImg = window.Control<TextBlock>("errImg");
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        window.MouseDown(errImg.TranslatePoint(new Point(5, 5), window)!.Value, MouseButton.Left);
+        window.WaitUntil(() => window.OwnedWindows.Any(w => w is dialog));
+        Assert.Contains("Неисправен кварц", ((dialog)window.OwnedWindows.First(w => w is dialog)).Control<TextBlock>("tContent").Text);
         window.Close();
     }
 
