@@ -77,6 +77,8 @@ namespace BrasaVia
                 tDev--;
             else if (tDev == target)
                 tDev = Math.Min(tDev, tTallalin.Count - 1);
+            if (connectedDeviceIndex > target)
+                connectedDeviceIndex--;
 
             // This lookup expects a profile under the new tDev. If any device lacks a saved
             // profile, the indexer throws.
