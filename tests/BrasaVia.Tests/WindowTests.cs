@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -47,9 +46,6 @@ public class WindowTests
         window.tTallalin[0].lParams[2].strval = "1";
 
         FileStep(window, "ofd_FileOk", file);
-        // The values come on the next tick of the 1 s timer; headless, that tick was seen only
-        // after a pause without pumping.
-        Thread.Sleep(1100);
         window.WaitUntil(() => window.Control<TextBox>("ipt_NetworkAddress").Text == "17");
         Assert.Contains(window.LogLines(), line => line.EndsWith("Данные успешно выгружены из файла"));
 
@@ -65,14 +61,14 @@ public class WindowTests
     {
         MainWindow window = Harness.OpenWindow();
         string[] lines = window.LogLines();
-        Press(window, "Копировать лог");
+        window.ClickText("Копировать лог");
         Harness.Pump();
         Assert.Equal(string.Join(Environment.NewLine, lines) + Environment.NewLine, Clipboard(window));
         Assert.EndsWith("Лог скопирован в буфер обмена", window.LogLines().Last());
 
         window.Control<StackPanel>("log").Children.Clear();
         TopLevel.GetTopLevel(window)!.Clipboard!.ClearAsync().Wait();
-        Press(window, "Копировать лог");
+        window.ClickText("Копировать лог");
         Harness.Pump();
         Assert.Null(Clipboard(window));
         Assert.Empty(window.LogLines());
@@ -100,9 +96,6 @@ public class WindowTests
 
     private static void FileStep(MainWindow window, string handler, string file) =>
         typeof(MainWindow).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(window, new object[] { file });
-
-    private static void Press(Window window, string content) =>
-        window.GetLogicalDescendants().OfType<Button>().First(b => content.Equals(b.Content)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     private static string? Clipboard(Window window) => TopLevel.GetTopLevel(window)!.Clipboard!.TryGetTextAsync().Result;
 }
