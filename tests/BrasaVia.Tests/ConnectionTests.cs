@@ -93,8 +93,7 @@ public class ConnectionTests
     public void Modbus_ReportsAnExceptionReply()
     {
         using DeviceStandIn device = new DeviceStandIn();
-        modbus mb = new modbus();
-        Assert.True(mb.Open(device.Port, 9600, 8, Parity.None, StopBits.One, 500, 500));
+        modbus mb = Harness.OpenModbus(device.Port);
         short[] values = new short[1];
 
         Assert.False(mb.SendFc3(1, 0, 1, ref values, 7, "test"));
@@ -106,8 +105,7 @@ public class ConnectionTests
     public void Modbus_RefusesAReplyWithABadCrc()
     {
         using ScriptedPeer peer = new ScriptedPeer(_ => new byte[] { 1, 3, 2, 0x12, 0x34, 0x00, 0x00 });
-        modbus mb = new modbus();
-        Assert.True(mb.Open(peer.Port, 9600, 8, Parity.None, StopBits.One, 500, 500));
+        modbus mb = Harness.OpenModbus(peer.Port);
         short[] values = new short[1];
 
         Assert.False(mb.SendFc3(1, 3, 1, ref values, 3, "test"));

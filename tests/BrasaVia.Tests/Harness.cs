@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
 using System.Threading;
 using Avalonia.Controls;
@@ -8,6 +9,7 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using BrasaVia.Utilities.Startup;
+using Modbus;
 
 namespace BrasaVia.Tests;
 
@@ -47,6 +49,17 @@ internal static class Harness
 
     public static string[] LogLines(this MainWindow window) =>
         window.Control<StackPanel>("log").Children.OfType<SelectableTextBlock>().Select(t => t.Text ?? string.Empty).ToArray();
+
+    /// <summary>
+    /// A Modbus link of the program's own, at 9600 8N1 with 500 ms timeouts.
+    /// </summary>
+    public static modbus OpenModbus(string port)
+    {
+        modbus mb = new modbus();
+        if (!mb.Open(port, 9600, 8, Parity.None, StopBits.One, 500, 500))
+            throw new InvalidOperationException(mb.modbusStatus);
+        return mb;
+    }
 
     /// <summary>
     /// Runs the UI thread's work (worker reports, timers, posted jobs) until the condition holds.

@@ -170,13 +170,6 @@ public class WriteTests
         }
     }
 
-    private static modbus OpenModbus(string port)
-    {
-        modbus mb = new modbus();
-        Assert.True(mb.Open(port, 9600, 8, Parity.None, StopBits.One, 500, 500));
-        return mb;
-    }
-
     [Fact]
     public void WriteGroup_MergesBitFields_KeepingTheOtherFieldAndTheBitsOutsideTheTable()
     {
@@ -186,7 +179,7 @@ public class WriteTests
         model.lParamsAdd("high", "_none", 0x2100, 0x2100, 0, 3, TypesVal.tTwin, 4, 4, 0, false, 1, true);
         model.lParams[0].intval = 5;
         model.lParams[1].intval = 2;
-        modbus mb = OpenModbus(device.Port);
+        modbus mb = Harness.OpenModbus(device.Port);
 
         Assert.True(model.writeGroup(0x2100, mb));
         Assert.Equal(0xAB25, device.Written()[0x2100]);
@@ -204,7 +197,7 @@ public class WriteTests
         model.lParams[0].intval = 7;
         model.lParams[1].intval = 3;
         model.lParams[2].intval = 2;
-        modbus mb = OpenModbus(device.Port);
+        modbus mb = Harness.OpenModbus(device.Port);
 
         Assert.True(model.writeGroup(0, mb));
         Assert.Equal(new[] { (4, 2), (3, 0x0703) }, device.Writes());
@@ -224,7 +217,7 @@ public class WriteTests
         Tallalin model = new Tallalin();
         for (int register = 1; register <= 3; register++)
             model.lParamsAdd("p" + register, "_none", 0x2000 + register, 0x2000, register, 3, TypesVal.tShort, 0, 0, 0, false, 0, false);
-        modbus mb = OpenModbus(peer.Port);
+        modbus mb = Harness.OpenModbus(peer.Port);
 
         Assert.False(model.writeGroup(0x2000, mb));
         Assert.Equal(new[] { 0x2001, 0x2002 }, requested);
@@ -237,7 +230,7 @@ public class WriteTests
         using ScriptedPeer peer = new ScriptedPeer(frame => frame[1] == 3 ? ScriptedPeer.WithCrc(1, 3, 2, 0, 0) : frame);
         Tallalin model = new Tallalin();
         model.unit_mg[0] = 1;
-        modbus mb = OpenModbus(peer.Port);
+        modbus mb = Harness.OpenModbus(peer.Port);
 
         Assert.False(model.setUnit(0, mb, new int[4, 2]));
         Assert.Equal(0, model.unit_mg[0]);
