@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Xunit;
+
+namespace BrasaVia.Tests;
+
+public class CalibrationTests
+{
+    private const string Saved = "Корректировка применена: команда 0x7294 подтверждена прибором";
+
+    [AvaloniaFact]
+    public void ZeroCalibration_WritesSensorValueTypeSaveExit_ThenWorkMode()
+    {
+        using DeviceStandIn device = new DeviceStandIn();
+        (MainWindow window, fCalibrate calibrate) = OpenCalibration(device);
+
+        calibrate.Click("Calibrate");
+        Confirm(window, calibrate, "0.5", Saved);
+
+        window.WaitForLog("Ноль применён: прибор в рабочем режиме");
+        AssertWrites(window, device, w => w.SkipWhile(x => x != "0x000F=0"),
+            "0x000F=0", "0x000E=5", "0x000D=6237", "0x000D=29332", "0x000D=0", "0x0005=0");
+        window.Close();
+    }
+
+    [AvaloniaTheory]
+    [InlineData("Calibrate4", "4.02", 0x5530, 402)]
+    [InlineData("Calibrate20", "19.95", 0x559B, 1995)]
+    public void CurrentOutputCalibration_WritesItsTypeAndValue(string button, string value, int type, int register)
+    {
+        using DeviceStandIn device = new DeviceStandIn();
+        (MainWindow window, fCalibrate calibrate) = OpenCalibration(device);
+        calibrate.Click("CalOutput");
+        calibrate.Click(button);
+        Confirm(window, calibrate, value, Saved);
+
+        AssertWrites(window, device, w => w.SkipWhile(x => x != "0x000F=0"),
+            "0x000F=0", $"0x000E={register}", $"0x000D={type}", "0x000D=29332", "0x000D=0", "0x0005=0");
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void CurrentOutputTest_RefusesAValueOutside4To20_RunsInServiceMode_StopReturnsToWork()
+    {
+        using DeviceStandIn device = new DeviceStandIn();
+        (MainWindow window, fCalibrate calibrate) = OpenCalibration(device);
+        calibrate.Click("CalOutput");
+        calibrate.Click("TestCalibrate");
+        int before = Writes(device).Count;
+
+        Confirm(window, calibrate, "21", "Тестовый ток должен быть в диапазоне 4–20 мА");
+        Assert.Equal(before, Writes(device).Count);
+
+        Confirm(window, calibrate, "12", "Тест токового выхода запущен");
+        AssertWrites(window, device, w => w.SkipWhile(x => x != "0x000F=0"),
+            "0x000F=0", "0x000E=1200", "0x000D=13589", "0x000D=29332");
+        Assert.Equal(0x80, device.Written()[0x0005]);
+        Assert.Equal("Стоп", calibrate.Control<Button>("TestCalibrate").Content);
+
+        calibrate.Click("TestCalibrate");
+        window.WaitUntil(() => Equals(calibrate.Control<Label>("CalibrateLog").Content, "Тест токового выхода остановлен"));
+        AssertWrites(window, device, w => w.TakeLast(2), "0x000D=0", "0x0005=0");
+        window.Close();
+    }
+
+    private static (MainWindow, fCalibrate) OpenCalibration(DeviceStandIn device)
+    {
+        MainWindow window = Harness.OpenWindow(device.Port);
+        window.WaitForLog("Все параметры успешно считаны");
+        window.Click("btn_Calibrate");
+        window.WaitUntil(() => window.OwnedWindows.OfType<fCalibrate>().Any(w => w.IsVisible));
+        return (window, window.OwnedWindows.OfType<fCalibrate>().Single());
+    }
+
+    /// <summary>Types the value (null keeps the field), presses the confirm button and waits for the result text.</summary>
+    private static void Confirm(MainWindow window, fCalibrate calibrate, string? value, string result)
+    {
+        if (value != null)
+            calibrate.Control<TextBox>("CalibarateValue").Text = value;
+        calibrate.Click("CalibrateConfirm");
+        window.WaitUntil(() => calibrate.Control<Label>("CalibrateLog").Content?.ToString()?.StartsWith(result) == true, 60);
+    }
+
+    /// <summary>
+    /// Checks the part that pick takes of the stand-in's single-register writes, in order, once
+    /// its log shows it: the log can reach the test seconds after the program has its replies.
+    /// </summary>
+    private static void AssertWrites(MainWindow window, DeviceStandIn device,
+        Func<List<string>, IEnumerable<string>> pick, params string[] expected)
+    {
+        try { window.WaitUntil(() => pick(Writes(device)).SequenceEqual(expected)); }
+        catch (TimeoutException) { }
+        Assert.Equal(expected, pick(Writes(device)));
+    }
+
+    /// <summary>The function 6 writes the stand-in received, in order, as "0xRRRR=value".</summary>
+    private static List<string> Writes(DeviceStandIn device) => device.Log
+        .Select(line => line.Split(' '))
+        .Where(p => p.Length == 10 && p[1] == "RX" && p[3] == "06")
+        .Select(p => $"0x{p[4]}{p[5]}={Convert.ToInt32(p[6] + p[7], 16)}")
+        .ToList();
+}
