@@ -681,7 +681,7 @@ namespace BrasaVia
                 // The flag is set before queuing so that close and cancel are blocked while the
                 // start command is in flight.
                 gasCalibrationPreparationInProgress = true;
-                if (!mf.QueueGasCalibrationStart(calibrationValue, SelectedCalibrateIndex, true))
+                if (!mf.QueueGasCalibrationStart(calibrationValue, SelectedCalibrateIndex))
                 {
                     gasCalibrationPreparationInProgress = false;
                     wait_page.IsVisible = false;

@@ -26,6 +26,40 @@ public class CalibrationTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public void RangeCalibration_StartWaitsForGas_ThenConfirmSaves()
+    {
+        using DeviceStandIn device = new DeviceStandIn();
+        (MainWindow window, fCalibrate calibrate) = OpenCalibration(device);
+
+        calibrate.Click("btn_Sensor1");
+        calibrate.Click("CaliRange");
+        Confirm(window, calibrate, "20.9", "Подайте калибровочный газ");
+        AssertWrites(window, device, w => w.SkipWhile(x => x != "0x000F=1"),
+            "0x000F=1", "0x000E=209", "0x210E=209", "0x000D=25796");
+        Assert.Equal(0x80, device.Written()[0x0005]);
+
+        Confirm(window, calibrate, null, Saved);
+        window.WaitForLog("Диапазон применён");
+        AssertWrites(window, device, w => w.TakeLast(3), "0x000D=29332", "0x000D=0", "0x0005=0");
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void RangeCalibration_CancelAfterStart_ExitsToWorkMode()
+    {
+        using DeviceStandIn device = new DeviceStandIn();
+        (MainWindow window, fCalibrate calibrate) = OpenCalibration(device);
+        calibrate.Click("CaliRange");
+        Confirm(window, calibrate, "50", "Подайте калибровочный газ");
+
+        calibrate.Click("CancelCalibrate");
+        window.WaitUntil(() => Equals(calibrate.Control<Label>("CalibrateLog").Content, "Калибровка по газу отменена"));
+        window.WaitForLog("Калибровка по газу отменена");
+        AssertWrites(window, device, w => w.TakeLast(3), "0x000D=25796", "0x000D=0", "0x0005=0");
+        window.Close();
+    }
+
     [AvaloniaTheory]
     [InlineData("Calibrate4", "4.02", 0x5530, 402)]
     [InlineData("Calibrate20", "19.95", 0x559B, 1995)]
