@@ -55,7 +55,7 @@ namespace BrasaVia
             CALIB_Iout_4mA = 0x5530,
             CALIB_Iout_20mA = 0x559B,
             CALIB_Iout_Test = 0x3515,
-            CALIB_SAVE = 0x7294
+            CALIB_SAVE = 0x7274
         }
 
         private enum GasCalibrationStage

@@ -454,9 +454,9 @@ namespace BrasaVia
             CalibrateConfirm.Content = "Калибровать";
             SetCalibrationScale(mf.diskret[SelectedCalibrateIndex, 0]);
             EnableValueInput(true);
-            CalibrateLog.Content = "Введите ПГС и подайте газ.\n" +
-                "Дождитесь стабилизации и нажмите «Калибровать».\n" +
-                "Подтверждение и выход выполнятся автоматически.";
+            CalibrateLog.Content = "Введите ПГС и нажмите «Калибровать».\n" +
+                "Затем подайте газ, дождитесь стабилизации\n" +
+                "и нажмите «Применить корректировку».";
         }
         private void btn_CalOutput(object sender, RoutedEventArgs e)
         {

@@ -23,7 +23,7 @@ public class CalibrationTests
         window.WaitForLog("Ноль применён: прибор в рабочем режиме");
         AssertWrites(window, device, w => w.SkipWhile(x => x != "0x000F=0"),
             "0x000F=0", "0x000E=5", "0x000D=6237", "0x000D=29332", "0x000D=0", "0x0005=0");
-        window.Close();
+        window.Shut();
     }
 
     [AvaloniaFact]
@@ -42,7 +42,7 @@ public class CalibrationTests
         Confirm(window, calibrate, null, Saved);
         window.WaitForLog("Диапазон применён");
         AssertWrites(window, device, w => w.TakeLast(3), "0x000D=29332", "0x000D=0", "0x0005=0");
-        window.Close();
+        window.Shut();
     }
 
     [AvaloniaFact]
@@ -57,7 +57,7 @@ public class CalibrationTests
         window.WaitUntil(() => Equals(calibrate.Control<Label>("CalibrateLog").Content, "Калибровка по газу отменена"));
         window.WaitForLog("Калибровка по газу отменена");
         AssertWrites(window, device, w => w.TakeLast(3), "0x000D=25796", "0x000D=0", "0x0005=0");
-        window.Close();
+        window.Shut();
     }
 
     [AvaloniaTheory]
@@ -73,7 +73,7 @@ public class CalibrationTests
 
         AssertWrites(window, device, w => w.SkipWhile(x => x != "0x000F=0"),
             "0x000F=0", $"0x000E={register}", $"0x000D={type}", "0x000D=29332", "0x000D=0", "0x0005=0");
-        window.Close();
+        window.Shut();
     }
 
     [AvaloniaFact]
@@ -97,7 +97,7 @@ public class CalibrationTests
         calibrate.Click("TestCalibrate");
         window.WaitUntil(() => Equals(calibrate.Control<Label>("CalibrateLog").Content, "Тест токового выхода остановлен"));
         AssertWrites(window, device, w => w.TakeLast(2), "0x000D=0", "0x0005=0");
-        window.Close();
+        window.Shut();
     }
 
     private static (MainWindow, fCalibrate) OpenCalibration(DeviceStandIn device)
@@ -130,10 +130,6 @@ public class CalibrationTests
         Assert.Equal(expected, pick(Writes(device)));
     }
 
-    /// <summary>The function 6 writes the stand-in received, in order, as "0xRRRR=value".</summary>
-    private static List<string> Writes(DeviceStandIn device) => device.Log
-        .Select(line => line.Split(' '))
-        .Where(p => p.Length == 10 && p[1] == "RX" && p[3] == "06")
-        .Select(p => $"0x{p[4]}{p[5]}={Convert.ToInt32(p[6] + p[7], 16)}")
-        .ToList();
+    private static List<string> Writes(DeviceStandIn device) =>
+        device.Writes().Select(w => $"0x{w.Register:X4}={w.Value}").ToList();
 }

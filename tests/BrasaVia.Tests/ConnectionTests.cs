@@ -36,7 +36,7 @@ public class ConnectionTests
         Assert.Equal("Старт", window.Control<Button>("btnStart").Content);
         Assert.Equal("CO", window.Control<Button>("btn_Sensor3").Content);
         Assert.True(window.Control<Button>("btn_Sensor3").IsVisible);
-        window.Close();
+        window.Shut();
     }
 
     [AvaloniaFact]
@@ -63,7 +63,7 @@ public class ConnectionTests
         window.MouseDown(errImg.TranslatePoint(new Point(5, 5), window)!.Value, MouseButton.Left);
         window.WaitUntil(() => window.OwnedWindows.Any(w => w is dialog));
         Assert.Contains("Неисправен кварц", ((dialog)window.OwnedWindows.First(w => w is dialog)).Control<TextBlock>("tContent").Text);
-        window.Close();
+        window.Shut();
     }
 
     [AvaloniaFact]
@@ -74,7 +74,7 @@ public class ConnectionTests
         Assert.Contains(window.LogLines(), line => line.Contains("Ошибка открытия /tmp/no-such-port"));
         Assert.Equal("Старт", window.Control<Button>("btnStart").Content);
         Assert.True(window.Control<Button>("btnStart").IsEnabled);
-        window.Close();
+        window.Shut();
     }
 
     [AvaloniaFact]
@@ -86,7 +86,7 @@ public class ConnectionTests
 
         Assert.Contains(window.OwnedWindows, w => w is dialog);
         Assert.Equal("Старт", window.Control<Button>("btnStart").Content);
-        window.Close();
+        window.Shut();
     }
 
     [Fact]

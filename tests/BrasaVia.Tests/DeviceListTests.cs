@@ -18,7 +18,7 @@ public class DeviceListTests
         MainWindow window = Harness.OpenWindow();
         Press(window, "deviceAdd");
         Assert.Equal((2, 1), Saved());
-        window.Close();
+        window.Shut();
 
         window = Reopen();
         Assert.Equal(1, window.tDev);
@@ -28,7 +28,7 @@ public class DeviceListTests
         Press(window, "deviceRemove");
         Assert.Equal((1, 0), Saved());
         Assert.Single(window.tTallalin);
-        window.Close();
+        window.Shut();
     }
 
     [AvaloniaFact]
@@ -51,7 +51,7 @@ public class DeviceListTests
         Press(window, "deviceAdd");
         window.WaitForLog("Отключение перед переключением оборудования");
         Assert.Equal((2, 1), Saved());
-        window.Close();
+        window.Shut();
     }
 
     internal static (int count, int selected) Saved()

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
@@ -33,6 +34,20 @@ internal static class Harness
         Pump();
         return window;
     }
+
+    /// <summary>
+    /// Closes the window and ends what the program's exit would end: its timers and its port.
+    /// </summary>
+    public static void Shut(this MainWindow window)
+    {
+        window.Close();
+        foreach (string timer in new[] { "timer", "dyn_timer", "led_timer" })
+            ((DispatcherTimer)Field(window, timer)).Stop();
+        ((modbus)Field(window, "mb")).Close();
+    }
+
+    private static object Field(MainWindow window, string name) =>
+        typeof(MainWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
 
     public static T Control<T>(this Window window, string name) where T : Control =>
         window.FindControl<T>(name) ?? throw new InvalidOperationException("no control " + name);

@@ -17,6 +17,6 @@ public class StartTests
         Assert.Equal(new[] { "CH4", "O2", "H2S", "CO" }, tabs);
         Assert.Contains(window.LogLines(), line => line.EndsWith("Запуск приложения"));
         Assert.True(File.Exists("Settings.json"));
-        window.Close();
+        window.Shut();
     }
 }

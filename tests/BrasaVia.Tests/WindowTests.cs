@@ -32,7 +32,7 @@ public class WindowTests
         window.Click("NetworkHeaderButton");
         Assert.True(window.Control<ScrollViewer>("DeviceLinksScroll").IsVisible);
         Assert.Equal("Подключение", window.Control<Button>("NetworkHeaderButton").Content);
-        window.Close();
+        window.Shut();
     }
 
     [AvaloniaFact]
@@ -52,7 +52,7 @@ public class WindowTests
         FileStep(window, "ofd_FileOk", file);
         Assert.Contains(window.LogLines(), line => line.Contains("Ошибка открытия файла конфигурации:"));
         File.Delete(file);
-        window.Close();
+        window.Shut();
     }
 
     [AvaloniaFact]
@@ -71,7 +71,7 @@ public class WindowTests
         Harness.Pump();
         Assert.Null(Clipboard(window));
         Assert.Empty(window.LogLines());
-        window.Close();
+        window.Shut();
     }
 
     [AvaloniaFact]
@@ -90,7 +90,7 @@ public class WindowTests
         window.Click("ConfMode");
         window.MouseDown(new Point(600, 400), MouseButton.Left);
         Assert.False(conf.IsVisible);
-        window.Close();
+        window.Shut();
     }
 
     private static void FileStep(MainWindow window, string handler, string file) =>

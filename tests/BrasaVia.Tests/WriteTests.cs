@@ -39,7 +39,7 @@ public class WriteTests
             Assert.Equal(0x0A07, device.Written()[0x200B]);
             Assert.Equal("25.0", window.Control<TextBox>("ipt_Threshold1").Text);
             Assert.Equal(1, window.Control<ComboBox>("cbLimit1").SelectedIndex);
-            window.Close();
+            window.Shut();
         }
     }
 
@@ -59,7 +59,7 @@ public class WriteTests
 
             foreach ((int register, int value) in device.Written().Where(w => w.Key >= 0x2000))
                 Assert.Equal(stored.GetValueOrDefault(register), value);
-            window.Close();
+            window.Shut();
         }
     }
 
@@ -76,7 +76,7 @@ public class WriteTests
 
             window.Control<Control>("SensorsForm").ClickText("Сбросить");
             window.WaitUntil(() => window.Control<TextBox>("ipt_Threshold1").Text == "20.0");
-            window.Close();
+            window.Shut();
         }
     }
 
@@ -91,7 +91,7 @@ public class WriteTests
             window.WaitUntil(() => window.Control<Label>("l_unit0").Content as string == "мг/м³");
 
             Assert.Equal(0x0100, device.Written()[0x2028] & 0x0100);
-            window.Close();
+            window.Shut();
         }
     }
 
@@ -114,7 +114,7 @@ public class WriteTests
             Assert.Equal(0x8000, device.Written()[0x0006] & 0x8000);
             Assert.Equal(5, Properties.Settings.LoadSettings().adress);
             Assert.Contains("\"Address\": 5", File.ReadAllText("Devices.json"));
-            window.Close();
+            window.Shut();
         }
     }
 
@@ -129,7 +129,7 @@ public class WriteTests
             window.WaitUntil(() => window.OwnedWindows.Any(w => w is dialog));
 
             Assert.Empty(device.Writes());
-            window.Close();
+            window.Shut();
         }
     }
 
@@ -147,7 +147,7 @@ public class WriteTests
             window.WaitUntil(() => !ServiceShown());
 
             Assert.Equal(new[] { 0x80, 0 }, device.Writes().Select(w => w.Value));
-            window.Close();
+            window.Shut();
         }
     }
 
@@ -166,7 +166,7 @@ public class WriteTests
             Assert.True(System.Array.FindIndex(log, l => l.Contains("Запись успешно завершена"))
                 < System.Array.FindIndex(log, l => l.Contains("Обновление параметров")));
             window.WaitUntil(() => window.LogLines().Count(l => l.Contains("Все параметры успешно считаны")) == 2);
-            window.Close();
+            window.Shut();
         }
     }
 
