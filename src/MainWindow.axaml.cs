@@ -307,12 +307,13 @@ namespace BrasaVia
                     }
                 }
 
-                // A full read covers Bluetooth, the sensor groups and a live reading, and it
-                // schedules the sensor-input read as well.
+                // A full read covers Bluetooth, the device information, the sensor groups and a live
+                // reading, and it schedules the sensor-input read as well.
                 if (readAll)
                 {
                     readAll = false;
                     tTallalin[tDev].readBle(mb);
+                    tTallalin[tDev].readGroup(0x0103, mb, diskret);
                     for (int i = 0; i < arSensorRegs.Length; i++)
                     {
                         tTallalin[tDev].readGroup(arSensorRegs[i], mb, diskret);

@@ -21,7 +21,7 @@ public class ConnectionTests
     [AvaloniaFact]
     public void StartReadsGasNamesUnitsAndParameters_StopRestoresPlaceholders()
     {
-        using DeviceStandIn device = new DeviceStandIn(new Dictionary<int, int> { [0x2008] = 200 });
+        using DeviceStandIn device = new DeviceStandIn(new Dictionary<int, int> { [0x2008] = 200 }, new Dictionary<int, int> { [0x0107] = 235 });
         MainWindow window = Harness.OpenWindow(device.Port);
         window.WaitForLog("Все параметры успешно считаны");
 
@@ -29,6 +29,7 @@ public class ConnectionTests
         Assert.False(window.Control<Button>("btn_Sensor3").IsVisible);
         Assert.Equal("%НКПР", window.Control<Label>("l_unit0").Content);
         Assert.Equal("20.0", window.Control<TextBox>("ipt_Threshold1").Text);
+        Assert.Equal("23.5", window.Control<TextBlock>("tb_Temperatur").Text);
         Assert.Equal("Стоп", window.Control<Button>("btnStart").Content);
 
         window.Click("btnStart");
