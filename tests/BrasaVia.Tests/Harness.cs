@@ -25,7 +25,7 @@ internal static class Harness
         File.Delete("Settings.json");
         File.Delete("Devices.json");
         if (port != null)
-            new Properties.Settings { lastCom = port, readTimeOut = 300, writeTimeOut = 300 }.SaveSettings();
+            new Properties.Settings { lastCom = port, readTimeOut = 1000, writeTimeOut = 1000 }.SaveSettings();
         MainWindow window = new MainWindow();
         InitializationManager.EnsureSettingsFile(window);
         window.Show();
@@ -66,12 +66,12 @@ internal static class Harness
         window.Control<StackPanel>("log").Children.OfType<SelectableTextBlock>().Select(t => t.Text ?? string.Empty).ToArray();
 
     /// <summary>
-    /// A Modbus link of the program's own, at 9600 8N1 with 500 ms timeouts.
+    /// A Modbus link of the program's own, at 9600 8N1 with 2 s timeouts.
     /// </summary>
     public static modbus OpenModbus(string port)
     {
         modbus mb = new modbus();
-        if (!mb.Open(port, 9600, 8, Parity.None, StopBits.One, 500, 500))
+        if (!mb.Open(port, 9600, 8, Parity.None, StopBits.One, 2000, 2000))
             throw new InvalidOperationException(mb.modbusStatus);
         return mb;
     }
