@@ -80,11 +80,16 @@ internal sealed class DeviceStandIn : IDisposable
 
     /// <summary>
     /// The holding registers the program has written, in order, from the requests of functions 6
-    /// and 16 in the stand-in's log.
+    /// and 16 in the stand-in's log; a write the program repeats at once (a retry) counts once.
     /// </summary>
     public List<(int Register, int Value)> Writes()
     {
-        List<(int, int)> writes = new List<(int, int)>();
+        List<(int Register, int Value)> writes = new List<(int, int)>();
+        void Add((int, int) write)
+        {
+            if (writes.Count == 0 || writes[^1] != write)
+                writes.Add(write);
+        }
         foreach (string line in Log)
         {
             string[] parts = line.Split(' ');
@@ -93,10 +98,10 @@ internal sealed class DeviceStandIn : IDisposable
             byte[] f = parts.Skip(2).Select(p => Convert.ToByte(p, 16)).ToArray();
             int start = f[2] << 8 | f[3];
             if (f[1] == 6)
-                writes.Add((start, f[4] << 8 | f[5]));
+                Add((start, f[4] << 8 | f[5]));
             else if (f[1] == 16)
                 for (int k = 0; k < (f[4] << 8 | f[5]); k++)
-                    writes.Add((start + k, f[7 + 2 * k] << 8 | f[8 + 2 * k]));
+                    Add((start + k, f[7 + 2 * k] << 8 | f[8 + 2 * k]));
         }
         return writes;
     }
