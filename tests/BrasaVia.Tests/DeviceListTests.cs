@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
-using BrasaVia.Utilities.Startup;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -20,7 +19,7 @@ public class DeviceListTests
         Assert.Equal((2, 1), Saved());
         window.Shut();
 
-        window = Reopen();
+        window = Harness.Restart();
         Assert.Equal(1, window.tDev);
         Assert.Equal(2, Buttons(window, "deviceRemove").Length);
         Press(window, "deviceRemove");
@@ -67,19 +66,5 @@ public class DeviceListTests
     {
         Buttons(window, cls).Last().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Harness.Pump();
-    }
-
-    /// <summary>
-    /// Harness.OpenWindow without deleting Settings.json and Devices.json: a restart of the program.
-    /// </summary>
-    private static MainWindow Reopen()
-    {
-        MainWindow window = new MainWindow();
-        InitializationManager.EnsureSettingsFile(window);
-        window.Show();
-        window.resetControl();
-        window.LogicManager.StartupManager_Initializing();
-        Harness.Pump();
-        return window;
     }
 }

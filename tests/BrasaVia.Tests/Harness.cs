@@ -26,6 +26,14 @@ internal static class Harness
         File.Delete("Devices.json");
         if (port != null)
             new Properties.Settings { lastCom = port, readTimeOut = 1000, writeTimeOut = 1000 }.SaveSettings();
+        return Restart();
+    }
+
+    /// <summary>
+    /// Opens the window over the settings and device list as they are: a restart of the program.
+    /// </summary>
+    public static MainWindow Restart()
+    {
         MainWindow window = new MainWindow();
         InitializationManager.EnsureSettingsFile(window);
         window.Show();
