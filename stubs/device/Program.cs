@@ -45,7 +45,7 @@ var holding = new ushort[65536];
 var input = new ushort[65536];
 if (args.Length == 2) Load(args[1]);
 
-using var port = new SerialPort(args[0], 9600, Parity.None, 8, StopBits.One) { ReadTimeout = 10 };
+using var port = new SerialPort(args[0], 9600, Parity.None, 8, StopBits.One);
 try
 {
     port.Open();
@@ -66,9 +66,8 @@ try
 {
     while (true)
     {
-        int n = 0;
-        try { n = port.Read(chunk, 0, chunk.Length); }
-        catch (TimeoutException) { }
+        // Reads only what has arrived: a Read that times out can drop bytes it took at that moment.
+        int n = port.BytesToRead > 0 ? port.Read(chunk, 0, chunk.Length) : 0;
         if (n > 0)
         {
             buf.AddRange(chunk.Take(n));
@@ -78,6 +77,10 @@ try
         else if (buf.Count > 0 && silence.ElapsedMilliseconds >= GapMs)
         {
             Scan(true);
+        }
+        else
+        {
+            Thread.Sleep(1);
         }
     }
 }

@@ -102,8 +102,7 @@ public class CalibrationTests
 
     private static (MainWindow, fCalibrate) OpenCalibration(DeviceStandIn device)
     {
-        MainWindow window = Harness.OpenWindow(device.Port);
-        window.WaitForLog("Все параметры успешно считаны");
+        MainWindow window = Harness.Connect(device);
         window.Click("btn_Calibrate");
         window.WaitUntil(() => window.OwnedWindows.OfType<fCalibrate>().Any(w => w.IsVisible));
         return (window, window.OwnedWindows.OfType<fCalibrate>().Single());

@@ -22,8 +22,7 @@ public class ConnectionTests
     public void StartReadsGasNamesUnitsAndParameters_StopRestoresPlaceholders()
     {
         using DeviceStandIn device = new DeviceStandIn(new Dictionary<int, int> { [0x2008] = 200 }, new Dictionary<int, int> { [0x0107] = 235 });
-        MainWindow window = Harness.OpenWindow(device.Port);
-        window.WaitForLog("Все параметры успешно считаны");
+        MainWindow window = Harness.Connect(device);
 
         Assert.Equal(new[] { "CH4", "O2", "H2S" }, Enumerable.Range(0, 3).Select(i => window.Control<Button>("btn_Sensor" + i).Content));
         Assert.False(window.Control<Button>("btn_Sensor3").IsVisible);
@@ -49,8 +48,7 @@ public class ConnectionTests
             [0x0161] = 0, [0x0162] = 1234,      // H2S 12.34 mg/m3 (two mg/m3 decimals)
             [0x010F] = 0x0001,                  // an error bit
         });
-        MainWindow window = Harness.OpenWindow(device.Port);
-        window.WaitForLog("Все параметры успешно считаны");
+        MainWindow window = Harness.Connect(device);
         window.WaitUntil(() => window.Control<TextBlock>("errImg").IsVisible);
 
         Assert.Equal("1.5", window.Control<TextBlock>("tb_mon0").Text);

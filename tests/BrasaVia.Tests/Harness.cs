@@ -30,6 +30,16 @@ internal static class Harness
     }
 
     /// <summary>
+    /// Opens the window on the stand-in's port and waits until the start has read the detector.
+    /// </summary>
+    public static MainWindow Connect(DeviceStandIn device)
+    {
+        MainWindow window = OpenWindow(device.Port);
+        window.WaitForLog("Все параметры успешно считаны");
+        return window;
+    }
+
+    /// <summary>
     /// Opens the window over the settings and device list as they are: a restart of the program.
     /// </summary>
     public static MainWindow Restart()
@@ -93,7 +103,8 @@ internal static class Harness
         while (!condition())
         {
             if (clock.Elapsed.TotalSeconds > seconds)
-                throw new TimeoutException("the window did not get there in time");
+                throw new TimeoutException("the window did not get there in time; its log:\n" +
+                    string.Join("\n", (window as MainWindow ?? (MainWindow)window.Owner!).LogLines()));
             Pump();
         }
     }

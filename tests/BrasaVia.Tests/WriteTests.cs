@@ -15,8 +15,7 @@ public class WriteTests
     private static (DeviceStandIn, MainWindow) Connect(Dictionary<int, int>? holding = null)
     {
         DeviceStandIn device = new DeviceStandIn(holding);
-        MainWindow window = Harness.OpenWindow(device.Port);
-        window.WaitForLog("Все параметры успешно считаны");
+        MainWindow window = Harness.Connect(device);
         return (device, window);
     }
 
