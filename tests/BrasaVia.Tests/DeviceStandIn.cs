@@ -46,10 +46,7 @@ internal sealed class DeviceStandIn : IDisposable
             input = i.ToDictionary(p => $"0x{p.Key:X4}", p => p.Value),
         }));
 
-        socat = Process.Start(new ProcessStartInfo("socat",
-            $"pty,raw,echo=0,link={dir}/dev pty,raw,echo=0,link={dir}/app") { UseShellExecute = false })!;
-        for (int n = 0; n < 100 && !(File.Exists(Port) && File.Exists(Path.Combine(dir, "dev"))); n++)
-            Thread.Sleep(50);
+        socat = StartPtyPair(dir);
 
         device = new Process { StartInfo = new ProcessStartInfo("dotnet", $"\"{DeviceDll()}\" {dir}/dev {registers}")
             { UseShellExecute = false, RedirectStandardOutput = true } };
@@ -64,6 +61,18 @@ internal sealed class DeviceStandIn : IDisposable
         device.BeginOutputReadLine();
         if (!started.Wait(TimeSpan.FromSeconds(20)))
             throw new InvalidOperationException("the stand-in did not start");
+    }
+
+    /// <summary>
+    /// Starts socat with a pseudo-terminal pair linked as dir/dev and dir/app, once both links are there.
+    /// </summary>
+    internal static Process StartPtyPair(string dir)
+    {
+        Process socat = Process.Start(new ProcessStartInfo("socat",
+            $"pty,raw,echo=0,link={dir}/dev pty,raw,echo=0,link={dir}/app") { UseShellExecute = false })!;
+        for (int n = 0; n < 100 && !(File.Exists(Path.Combine(dir, "app")) && File.Exists(Path.Combine(dir, "dev"))); n++)
+            Thread.Sleep(50);
+        return socat;
     }
 
     private static string DeviceDll()

@@ -22,10 +22,8 @@ internal sealed class ScriptedPeer : IDisposable
 
     public ScriptedPeer(Func<byte[], byte[]?> answer)
     {
-        socat = Process.Start("socat", $"pty,raw,echo=0,link={dir}/dev pty,raw,echo=0,link={Port}");
-        for (int n = 0; n < 100 && !(File.Exists(Port) && File.Exists(dir + "/dev")); n++)
-            Thread.Sleep(50);
-        peer = new SerialPort(dir + "/dev", 9600) { ReadTimeout = 100 };
+        socat = DeviceStandIn.StartPtyPair(dir);
+        peer = new SerialPort(dir + "/dev", 9600);
         peer.Open();
         thread = new Thread(() =>
         {
@@ -36,6 +34,8 @@ internal sealed class ScriptedPeer : IDisposable
                     continue;
                 int length = head[1] == 16 ? 9 + head[6] : 8;
                 byte[] rest = Read(length - 7);
+                if (rest.Length == 0)
+                    continue;
                 byte[] frame = new byte[length];
                 head.CopyTo(frame, 0);
                 rest.CopyTo(frame, 7);
@@ -50,10 +50,15 @@ internal sealed class ScriptedPeer : IDisposable
     private byte[] Read(int count)
     {
         byte[] bytes = new byte[count];
-        for (int read = 0; read < count && !stopping;)
+        for (int read = 0; read < count;)
         {
-            try { read += peer.Read(bytes, read, count - read); }
-            catch (TimeoutException) { if (read == 0 && count == 7) return Array.Empty<byte>(); }
+            if (stopping)
+                return Array.Empty<byte>();
+            // Reads only what has arrived: a Read that times out can drop bytes it took at that moment.
+            if (peer.BytesToRead == 0)
+                Thread.Sleep(1);
+            else
+                read += peer.Read(bytes, read, count - read);
         }
         return bytes;
     }
