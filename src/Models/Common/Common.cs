@@ -1,25 +1,14 @@
 using System;
 using System.IO;
+using BrasaVia.Utilities.Startup;
 
 namespace BrasaVia.Models.Common;
 
 public static class Common
 {
     /// <summary>
-    /// Appends a timestamped line to error.log beside the program. A failure to write is swallowed,
-    /// so logging an error never raises another one.
+    /// Appends a timestamped line to error.log beside the program; a failure to write is swallowed.
     /// </summary>
-    public static void log_error(string message)
-    {
-        try
-        {
-            File.AppendAllText(Path.Combine(AppContext.BaseDirectory, "error.log"), $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {message}{Environment.NewLine}");
-        }
-        catch (IOException)
-        {
-        }
-        catch (UnauthorizedAccessException)
-        {
-        }
-    }
+    public static void log_error(string message) =>
+        BootDiagnostics.AppendLine(Path.Combine(AppContext.BaseDirectory, "error.log"), message);
 }

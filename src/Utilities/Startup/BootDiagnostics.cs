@@ -16,13 +16,19 @@ public static class BootDiagnostics
 
     public static void Error(string message, Exception ex) => Write("ERROR", $"{message}: {ex}");
 
-    private static void Write(string level, string message)
+    private static void Write(string level, string message) => AppendLine(LogPath, $"{level} {message}");
+
+    /// <summary>
+    /// Appends a timestamped line to the file. A failure to write is swallowed, so logging never
+    /// raises an error of its own.
+    /// </summary>
+    internal static void AppendLine(string path, string line)
     {
         try
         {
             lock (fileLock)
             {
-                File.AppendAllText(LogPath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {level} {message}{Environment.NewLine}");
+                File.AppendAllText(path, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {line}{Environment.NewLine}");
             }
         }
         catch (IOException)
