@@ -13,7 +13,7 @@ public static class InitializationManager
     /// <summary>
     /// The per-user folder that holds the runtime copies of the shipped Settings/ and Language/ files.
     /// </summary>
-    public static string RuntimeFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BrasaVia");
+    public static string RuntimeFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "BrasaVia");
 
     public static string GetRuntimeAssetPath(string relative) => Path.Combine(RuntimeFolder, relative);
 
