@@ -510,6 +510,13 @@ namespace BrasaVia
 
         private bool setIntVal(int pos)
         {
+            // The decimal count is stored before the fields are scaled, since mg/m3 fields take
+            // their scale from it. Only pos < 4 is checked: a negative pos would still index
+            // diskret here when the text parses.
+            if (pos < 4 && int.TryParse(ipt_Discret.Text, out int discret))
+            {
+                diskret[pos, 1] = discret;
+            }
             if (pos >= 0 && pos <= 3)
             {
                 for (int i = 0; i < tTallalin[tDev].tParam; i++)
@@ -523,12 +530,6 @@ namespace BrasaVia
                         return false;
                     }
                 }
-            }
-            // Only pos is bounds-checked at the top. A negative pos would still index diskret here
-            // when the text parses.
-            if (pos < 4 && int.TryParse(ipt_Discret.Text, out int discret))
-            {
-                diskret[pos, 1] = discret;
             }
             DebugStr = string.Empty;
             return true;

@@ -353,7 +353,13 @@ namespace BrasaVia
 
                 if (writeGroup)
                 {
-                    if (!EnsurePreparedServiceMode()) return;
+                    if (!EnsurePreparedServiceMode())
+                    {
+                        err_string = mb.modbusStatus;
+                        worker.ReportProgress(0);
+                        writeGroup = false;
+                        return;
+                    }
 
                     ushort? savedControlMask = null;
                     // The control word is saved only for group 0, before the group write. A
@@ -567,7 +573,13 @@ namespace BrasaVia
 
                 if (setUnit)
                 {
-                    if (!EnsurePreparedServiceMode()) return;
+                    if (!EnsurePreparedServiceMode())
+                    {
+                        err_string = mb.modbusStatus;
+                        worker.ReportProgress(0);
+                        setUnit = false;
+                        return;
+                    }
                     // After the switch into service mode, the device is given 400 ms before the
                     // unit is set.
                     Thread.Sleep(400);
@@ -598,7 +610,14 @@ namespace BrasaVia
                 // if setCalib is already set.
                 if (setCalib && calibrationWriteWorkerStarted)
                 {
-                    if (!EnsurePreparedServiceMode()) return;
+                    if (!EnsurePreparedServiceMode())
+                    {
+                        err_string = mb.modbusStatus;
+                        worker.ReportProgress(3);
+                        setCalib = false;
+                        gasCalibrationStage = GasCalibrationStage.None;
+                        return;
+                    }
 
                     bool openConcentration = tCode == Code.CALIB_Iout_Test && !stopCurrentOutputTest;
                     bool stopOnly = stopCurrentOutputTest;
@@ -724,11 +743,10 @@ namespace BrasaVia
                 // Runs on every exit path, including the early returns and exceptions. Service
                 // mode stays on only while serviceModePrepared is true, and the paths that keep
                 // the device in service mode clear that flag first.
+                // The text goes with the report, since err_string may still hold an earlier
+                // report's text that the UI thread has not shown yet.
                 if (serviceModePrepared && !FinishServiceOperation())
-                {
-                    err_string = "После операции не удалось выключить сервисный режим: " + mb.modbusStatus;
-                    worker.ReportProgress(0);
-                }
+                    worker.ReportProgress(0, "После операции не удалось выключить сервисный режим: " + mb.modbusStatus);
             }
         }
         private void UpdateSpeedWaitMessage(string text)
@@ -888,8 +906,8 @@ namespace BrasaVia
         }
 
         /// <summary>
-        /// Keeps the current port settings and changes only the address. If the port fails to open,
-        /// the previous address is restored.
+        /// Keeps the current port settings and changes only the address. If the port fails to open
+        /// or the device does not answer at the new address, the previous address is restored.
         /// </summary>
         private bool TryReconnectAtAddress(byte address)
         {
@@ -906,7 +924,9 @@ namespace BrasaVia
             Thread.Sleep(250);
             tTallalin[tDev].Adress = address;
             _viewModel.ModbusAddress = address;
-            if (!mb.Open(port, baud, dataBits, parity, stopBits, readTimeout, writeTimeout))
+            short[] register = new short[1];
+            if (!mb.Open(port, baud, dataBits, parity, stopBits, readTimeout, writeTimeout) ||
+                !mb.SendFc3(address, 3, 1, ref register, 3, "Проверка адреса " + address))
             {
                 tTallalin[tDev].Adress = prevAddress;
                 _viewModel.ModbusAddress = prevAddress;
@@ -918,8 +938,8 @@ namespace BrasaVia
                 Port = port, Baud = baud, DataBits = dataBits, Parity = parity,
                 StopBits = stopBits, Timeout = Math.Max(readTimeout, writeTimeout), Address = address
             };
-            // A successful reopen saves address 1 into the device profile and the connection
-            // settings, before the device has answered at that address.
+            // Only an address the device has answered at is saved into the device profile and
+            // the connection settings.
             deviceProfiles[tDev] = profile;
             SaveConnectionProfile(profile);
             SaveDeviceProfiles();
@@ -1002,7 +1022,7 @@ namespace BrasaVia
             switch (e.ProgressPercentage)
             {
                 case 0:
-                    printLog(err_string, Brushes.IndianRed);
+                    printLog(e.UserState as string ?? err_string, Brushes.IndianRed);
                     break;
                 case 1:
                     printLog(err_string, Brushes.LightGreen);

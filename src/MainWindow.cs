@@ -48,9 +48,9 @@ namespace BrasaVia
             }
 
             BrasaVia.Properties.Settings s = BrasaVia.Properties.Settings.LoadSettings("Settings.json");
-            // Zero or negative addresses are ignored, but the settings file is still saved
+            // Addresses outside 1..247 are ignored, but the settings file is still saved
             // afterwards.
-            if (_viewModel.ModbusAddress > 0)
+            if (_viewModel.ModbusAddress > 0 && _viewModel.ModbusAddress <= 247)
             {
                 s.adress = _viewModel.ModbusAddress;
                 // The live device object gets the new address right away, so the next request uses

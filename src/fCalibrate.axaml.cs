@@ -321,13 +321,13 @@ namespace BrasaVia
 
             Button _block = (Button)sender;
             Button[] btns = { btn_Sensor0, btn_Sensor1, btn_Sensor2, btn_Sensor3 };
-            foreach (var btn in btns) { btn.Classes.Remove("active"); }
-            _block.Classes.Add("active");
             TestCalibrate.Classes.Remove("active");
 
-            // The view is reset before the new channel is stored, so a running current test is
-            // stopped for the channel that started it.
+            // The view is reset before the new channel is highlighted and stored, so a running
+            // current test is stopped for the channel that started it.
             btn_CancelCalibrate(sender, e);
+            foreach (var btn in btns) { btn.Classes.Remove("active"); }
+            _block.Classes.Add("active");
 
             SelectedCalibrate = _block.Content?.ToString() ?? string.Empty;
             SelectedCalibrateIndex = Array.IndexOf(btns, _block);
@@ -740,6 +740,7 @@ namespace BrasaVia
             {
                 wait_page.IsVisible = false;
                 for_blur.Effect = null;
+                CalibrateConfirm.IsEnabled = true;
                 CancelCalibrate.IsEnabled = true;
                 CalibrateLog.Content = "Не удалось начать отмену калибровки";
                 return;

@@ -210,9 +210,11 @@ namespace Modbus
                 var overallTimer = System.Diagnostics.Stopwatch.StartNew();
                 // Overall cap on one response: the larger of per-byte timeout plus 2 s and twice
                 // the per-byte timeout, e.g. 1000 ms per byte gives 3000 ms, 5000 ms gives 10000
-                // ms. It stops a device that trickles bytes just under the per-byte limit from
-                // holding the lock forever.
-                long overallTimeout = Math.Max(byteTimeout + 2000L, byteTimeout * 2L);
+                // ms, plus the time the expected bytes take at the port's baud rate (11 bits a
+                // byte), so a long archive read is not cut off while it is still arriving. It
+                // stops a device that trickles bytes just under the per-byte limit from holding
+                // the lock forever.
+                long overallTimeout = Math.Max(byteTimeout + 2000L, byteTimeout * 2L) + expectedLength * 11000L / sp.BaudRate;
 
                 try
                 {
@@ -289,9 +291,10 @@ namespace Modbus
                     return false;
                 }
 
-                // A shortened read always returns false, even with a good CRC; modbusStatus
+                readlog = response;
+                // An exception reply always returns false, even with a good CRC; modbusStatus
                 // carries the device's exception code so callers can show it.
-                if (expectedLength == 5 && response.Length >= 5)
+                if (expectedFunction != 0 && response[1] == (byte)(expectedFunction | 0x80))
                 {
                     var errorResponse = new byte[5];
                     Array.Copy(response, errorResponse, 5);
@@ -1188,7 +1191,7 @@ namespace Modbus
         /// </summary>
         public bool read_arhive(byte adress, ref byte[] result, int t_porc)
         {
-            short len;
+            int len;
             byte[] message = new byte[6];
             byte[] response = new byte[4];
             byte[] CRC = new byte[2];
@@ -1209,8 +1212,7 @@ namespace Modbus
                 {
                     return false;
                 }
-                // Taken as short, so lengths from 0x8000 up become negative.
-                len = (short)((response[2] << 8) + response[3]);
+                len = (response[2] << 8) + response[3];
                 if (len == 0) { return false; }
                 result = new byte[len];
                 if (!GetResponse(ref result))
@@ -1381,17 +1383,18 @@ namespace Modbus
                     id_transaction++;
 
                     UDPServer.Connect(endp);
+                    UDPServer.Client.ReceiveTimeout = sp.ReadTimeout > 0 ? sp.ReadTimeout : 1000;
                     UDPServer.Send(red, 12);
 
                     byte l = 0;
                     response = UDPServer.Receive(ref endp);
 
-                    // Values are taken from every two bytes starting at offset 9 with
-                    // BitConverter, which reads them in machine byte order. values must hold at
-                    // least (reply length - 9 + 1) / 2 items.
+                    // Values are taken from every two bytes starting at offset 9, high byte
+                    // first as Modbus sends them. values must hold at least (reply length - 9) / 2
+                    // items.
                     for (int h = 9; h < response.Length; h += 2)
                     {
-                        values[l] = BitConverter.ToInt16(response, h);
+                        values[l] = (short)((response[h] << 8) | response[h + 1]);
 
                         l++;
                     }
@@ -1408,9 +1411,9 @@ namespace Modbus
 
         }
         /// <summary>
-        /// UDP write with header length 7 + 2*registers, counting the unit byte, function, start,
-        /// count, byte count and data. Byte 7, the function code, is never set and stays 0. The
-        /// reply is received but not checked.
+        /// UDP write (function 16) with header length 7 + 2*registers, counting the unit byte,
+        /// function, start, count, byte count and data. The reply is received but not checked; with
+        /// none within the port's read timeout (1000 ms when it has none) the write fails.
         /// </summary>
         public bool WriteReg(string IPaddress, int ports, byte adres, ushort start, ushort registers, short[] values, bool udp)
         {
@@ -1428,6 +1431,7 @@ namespace Modbus
                     message[4] = (byte)((7 + 2 * registers) >> 8);
                     message[5] = (byte)(7 + 2 * registers);// длина пакета пошла
                     message[6] = (adres);
+                    message[7] = 0x10;
                     message[8] = (byte)(start >> 8);
                     message[9] = (byte)start;
                     message[10] = (byte)(registers >> 8);
@@ -1443,6 +1447,7 @@ namespace Modbus
                     id_transaction++;
 
 
+                    UDPServer.Client.ReceiveTimeout = sp.ReadTimeout > 0 ? sp.ReadTimeout : 1000;
                     UDPServer.Send(message, 13 + 2 * registers);
 
 
@@ -1480,6 +1485,7 @@ namespace Modbus
                     message[4] = (byte)((7 + 2 * registers) >> 8);
                     message[5] = (byte)(7 + 2 * registers);// длина пакета пошла
                     message[6] = (adres);
+                    message[7] = 0x10;
                     message[8] = (byte)(start >> 8);
                     message[9] = (byte)start;
                     message[10] = (byte)(registers >> 8);
@@ -1495,6 +1501,7 @@ namespace Modbus
                     id_transaction++;
 
 
+                    UDPServer.Client.ReceiveTimeout = sp.ReadTimeout > 0 ? sp.ReadTimeout : 1000;
                     UDPServer.Send(message, 13 + 2 * registers);
 
 

@@ -246,15 +246,17 @@ namespace BrasaVia.library
             ushort cmd = 3;
             for (int i = 0; i < tParam; i++)
             {
-                // With ">=", ties on pos go to the later parameter, so its cmdRead decides the
+                // A 32-bit parameter (tInt, tVers) also takes the word after its pos. With ">=",
+                // ties on the last word go to the later parameter, so its cmdRead decides the
                 // function code for the whole group.
-                if (lParams[i].group == group && lParams[i].pos >= ncanal)
+                int last = lParams[i].pos + (lParams[i].type == TypesVal.tInt || lParams[i].type == TypesVal.tVers ? 1 : 0);
+                if (lParams[i].group == group && last >= ncanal)
                 {
                     cmd = (ushort)lParams[i].cmdRead;
-                    ncanal = lParams[i].pos;
+                    ncanal = last;
                 }
             }
-            // Example: if the highest pos is 5, six registers are read starting at address
+            // Example: if the last word is at pos 5, six registers are read starting at address
             // "group".
             short[] val = new short[ncanal + 1];
             if (!mb.SendFc3(Adress, (ushort)group, (ushort)(ncanal + 1), ref val, cmd, "Группа: " + group))
@@ -875,8 +877,9 @@ namespace BrasaVia.library
 
                 result = true;
                 // The high byte of the first word is the number of decimal places of the sensor
-                // unit. The low byte indexes gazUnit.
-                diskret[i, 0] = val[0] >> 8;
+                // unit; one that reads as negative (0x80 and up) is taken as 0, so Math.Pow and the
+                // "F" format stay valid. The low byte indexes gazUnit.
+                diskret[i, 0] = Math.Max(0, val[0] >> 8);
                 // Bits 10..11 of the last word hold the decimal places used in mg/m3. Bit 8 of the
                 // same word is the mg/m3 flag read below.
                 diskret[i, 1] = (val[19] & 0x0C00) >> 10;

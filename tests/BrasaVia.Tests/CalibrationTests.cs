@@ -100,6 +100,35 @@ public class CalibrationTests
         window.Shut();
     }
 
+    [AvaloniaFact]
+    public void CurrentOutputTest_SwitchingChannelStopsItForTheChannelThatRanIt()
+    {
+        using DeviceStandIn device = new DeviceStandIn();
+        (MainWindow window, fCalibrate calibrate) = OpenCalibration(device);
+        calibrate.Click("btn_Sensor0");
+        calibrate.Click("CalOutput");
+        calibrate.Click("TestCalibrate");
+        Confirm(window, calibrate, "12", "Тест токового выхода запущен");
+
+        calibrate.Click("btn_Sensor1");
+        window.WaitUntil(() => Equals(calibrate.Control<Label>("CalibrateLog").Content, "Тест токового выхода остановлен"));
+        Assert.Equal(0, window.tTabs);
+        Assert.Equal(1, calibrate.SelectedCalibrateIndex);
+        window.Shut();
+    }
+
+    [AvaloniaFact]
+    public void ANegativeDecimalCountFromTheDetector_ShowsWholeNumbers()
+    {
+        using DeviceStandIn device = new DeviceStandIn(new Dictionary<int, int> { [0x2015] = 0xFF03 }, new Dictionary<int, int> { [0x0122] = 15 });
+        (MainWindow window, fCalibrate calibrate) = OpenCalibration(device);
+        calibrate.Click("btn_Sensor0");
+
+        Assert.Equal("15", calibrate.Control<TextBlock>("tbConc").Text);
+        Assert.Equal("15", window.Control<TextBlock>("tb_mon0").Text);
+        window.Shut();
+    }
+
     private static (MainWindow, fCalibrate) OpenCalibration(DeviceStandIn device)
     {
         MainWindow window = Harness.Connect(device);

@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -11,6 +14,7 @@ using Avalonia.Input;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using BrasaVia.library;
 using Modbus;
 using Xunit;
 
@@ -42,10 +46,14 @@ public class ConnectionTests
     [AvaloniaFact]
     public void Monitoring_ShowsScaledConcentrations_AndTheFaultMark()
     {
-        using DeviceStandIn device = new DeviceStandIn(input: new Dictionary<int, int>
+        using DeviceStandIn device = new DeviceStandIn(new Dictionary<int, int>
+        {
+            [0x2315] = 0x0101, [0x2320] = 'C' | 'O' << 8,   // a fourth gas, CO, ppm with one decimal
+        }, new Dictionary<int, int>
         {
             [0x0121] = 0, [0x0122] = 15,        // CH4 1.5 (one decimal)
             [0x0161] = 0, [0x0162] = 1234,      // H2S 12.34 mg/m3 (two mg/m3 decimals)
+            [0x012D] = 0, [0x012E] = 25,        // CO 2.5, the last word of the channel block
             [0x010F] = 0x0001,                  // an error bit
         });
         MainWindow window = Harness.Connect(device);
@@ -53,6 +61,7 @@ public class ConnectionTests
 
         Assert.Equal("1.5", window.Control<TextBlock>("tb_mon0").Text);
         Assert.Equal("12.34", window.Control<TextBlock>("tb_mon2").Text);
+        Assert.Equal("2.5", window.Control<TextBlock>("tb_mon3").Text);
         Assert.Equal("мг/м³", window.Control<Label>("l_unitMon2").Content);
         Assert.Equal("1.5", window.Control<TextBlock>("tbConc").Text);
         Assert.NotEmpty(window.Control<StackPanel>("logState").Children);
@@ -88,6 +97,24 @@ public class ConnectionTests
         window.Shut();
     }
 
+    /// <summary>
+    /// A detector at address 5 answers its settings but not its gas names, so the program tries
+    /// address 1 (a detector reset to its defaults); silence there keeps address 5.
+    /// </summary>
+    [AvaloniaFact]
+    public void GasNamesUnread_AndNoAnswerAtAddress1_KeepsTheAddressGiven()
+    {
+        using ScriptedPeer peer = new ScriptedPeer(frame => frame[0] == 5 && frame[1] == 3 && frame[3] == 0
+            ? ScriptedPeer.WithCrc(new byte[] { 5, 3, (byte)(2 * frame[5]) }.Concat(new byte[2 * frame[5]]).ToArray())
+            : null);
+        MainWindow window = Harness.OpenWindow(peer.Port, 5);
+        window.WaitForLog("Ошибка связи с прибором", 60);
+
+        Assert.Equal(5, Properties.Settings.LoadSettings().adress);
+        Assert.Contains("\"Address\": 5", File.ReadAllText("Devices.json"));
+        window.Shut();
+    }
+
     [Fact]
     public void Modbus_ReportsAnExceptionReply()
     {
@@ -97,6 +124,70 @@ public class ConnectionTests
 
         Assert.False(mb.SendFc3(1, 0, 1, ref values, 7, "test"));
         Assert.Contains("Прибор вернул ошибку Modbus 1", mb.modbusStatus);
+        mb.Close();
+    }
+
+    [Fact]
+    public void Modbus_TestFramePassesOnTheDevicesEcho()
+    {
+        using ScriptedPeer peer = new ScriptedPeer(frame => frame, 5);
+        modbus mb = Harness.OpenModbus(peer.Port);
+
+        Assert.True(mb.TestSGM130(1), mb.modbusStatus);
+        mb.Close();
+    }
+
+    [Fact]
+    public void Modbus_ArchiveReadWaitsAsLongAsTheArchiveTakesToArrive()
+    {
+        // 5000 bytes at about the pace of a 9600 baud line: some 6 s, longer than the cap of a
+        // short reply.
+        byte[] archive = new byte[5000];
+        new Random(1).NextBytes(archive);
+        using ScriptedPeer peer = new ScriptedPeer(_ => new byte[] { 1, 0x5A, 0x13, 0x88 }.Concat(archive).ToArray(), 6, 120);
+        modbus mb = Harness.OpenModbus(peer.Port);
+        byte[] result = Array.Empty<byte>();
+
+        Assert.True(mb.read_arhive(1, ref result, 0), mb.modbusStatus);
+        Assert.Equal(archive, result);
+        mb.Close();
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Modbus_UdpWritesAreFunction16_AndFailWhenNoReplyComes(bool group)
+    {
+        using UdpClient peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        peer.Client.ReceiveTimeout = 10000;
+        int port = ((IPEndPoint)peer.Client.LocalEndPoint!).Port;
+        modbus mb = new modbus();
+        bool Write() => group
+            ? mb.WriteGroupReg("127.0.0.1", port, 1, 0x2008, 1, new short[] { 250 }, true)
+            : mb.WriteReg("127.0.0.1", port, 1, 0x2008, 1, new short[] { 250 }, true);
+
+        Task<bool> write = Task.Run(Write);
+        IPEndPoint? from = null;
+        byte[] request = peer.Receive(ref from);
+        peer.Send(request, 12, from);
+        Assert.True(await write);
+        Assert.Equal(new byte[] { 1, 0x10, 0x20, 0x08, 0, 1, 2, 0, 250 }, request[6..]);
+
+        write = Task.Run(Write);
+        Assert.Same(write, await Task.WhenAny(write, Task.Delay(10000)));
+        Assert.False(await write);
+    }
+
+    [Fact]
+    public void ReadGroup_ReadsBothWordsOfA32BitParameterAtTheGroupsEnd()
+    {
+        using DeviceStandIn device = new DeviceStandIn(input: new Dictionary<int, int> { [0x1001] = 0x0024, [0x1002] = 0xA0F1 });
+        Tallalin model = new Tallalin();
+        model.lParamsAdd("serial", "_none", 0x1001, 0x1000, 1, 4, TypesVal.tInt, 0, 0, 0, false, 0, true);
+        modbus mb = Harness.OpenModbus(device.Port);
+
+        Assert.True(model.readGroup(0x1000, mb, new int[4, 2]));
+        Assert.Equal(0x0024A0F1, model.lParams[0].intval);
         mb.Close();
     }
 

@@ -20,12 +20,12 @@ namespace BrasaVia.Tests;
 /// </summary>
 internal static class Harness
 {
-    public static MainWindow OpenWindow(string? port = null)
+    public static MainWindow OpenWindow(string? port = null, int address = 1)
     {
         File.Delete("Settings.json");
         File.Delete("Devices.json");
         if (port != null)
-            new Properties.Settings { lastCom = port, readTimeOut = 1000, writeTimeOut = 1000 }.SaveSettings();
+            new Properties.Settings { lastCom = port, readTimeOut = 1000, writeTimeOut = 1000, adress = address }.SaveSettings();
         return Restart();
     }
 

@@ -9,6 +9,8 @@ namespace BrasaVia.Tests;
 /// <summary>
 /// The far end of a socat pair answered by the test itself: each request frame goes to answer,
 /// and the bytes it returns (none for null) go back. For replies the stand-in never gives.
+/// Requests are Modbus frames of functions 3, 6 and 16 unless frameLength fixes their length;
+/// with chunkPause (ms) the reply goes out 100 bytes at a time, as a slow line delivers it.
 /// </summary>
 internal sealed class ScriptedPeer : IDisposable
 {
@@ -20,7 +22,7 @@ internal sealed class ScriptedPeer : IDisposable
 
     public string Port => Path.Combine(dir, "app");
 
-    public ScriptedPeer(Func<byte[], byte[]?> answer)
+    public ScriptedPeer(Func<byte[], byte[]?> answer, int frameLength = 0, int chunkPause = 0)
     {
         socat = DeviceStandIn.StartPtyPair(dir);
         peer = new SerialPort(dir + "/dev", 9600);
@@ -29,19 +31,22 @@ internal sealed class ScriptedPeer : IDisposable
         {
             while (!stopping)
             {
-                byte[] head = Read(7);
+                byte[] head = Read(frameLength > 0 ? frameLength : 7);
                 if (head.Length == 0)
                     continue;
-                int length = head[1] == 16 ? 9 + head[6] : 8;
-                byte[] rest = Read(length - 7);
-                if (rest.Length == 0)
+                int length = frameLength > 0 ? frameLength : head[1] == 16 ? 9 + head[6] : 8;
+                byte[] rest = Read(length - head.Length);
+                if (rest.Length == 0 && length > head.Length)
                     continue;
                 byte[] frame = new byte[length];
                 head.CopyTo(frame, 0);
-                rest.CopyTo(frame, 7);
+                rest.CopyTo(frame, head.Length);
                 byte[]? reply = answer(frame);
-                if (reply != null)
-                    peer.Write(reply, 0, reply.Length);
+                for (int sent = 0; reply != null && sent < reply.Length; sent += 100)
+                {
+                    peer.Write(reply, sent, Math.Min(100, reply.Length - sent));
+                    Thread.Sleep(chunkPause);
+                }
             }
         });
         thread.Start();

@@ -43,6 +43,41 @@ public class WriteTests
     }
 
     [AvaloniaFact]
+    public void ApplyInMg_ScalesWithTheDecimalCountTypedWithTheValues()
+    {
+        (DeviceStandIn device, MainWindow window) = Connect();
+        using (device)
+        {
+            window.Click("btn_Sensor2");
+            window.Control<TextBox>("ipt_Discret").Text = "1";
+            window.Control<TextBox>("ipt_Threshold1").Text = "5.5";
+            window.Control<Control>("SensorsForm").ClickText("Применить");
+            window.WaitForLog("Запись успешно завершена");
+
+            Assert.Equal(55, device.Written()[0x2208]);
+            window.Shut();
+        }
+    }
+
+    [AvaloniaFact]
+    public void Apply_WhenTheDetectorDoesNotEnterServiceMode_SaysSoAndDropsTheWrite()
+    {
+        (DeviceStandIn device, MainWindow window) = Connect();
+        using (device)
+        {
+            // An address no detector answers at, typed while connected, is used at once.
+            window.Control<TextBox>("tbAdress").Text = "9";
+            window.Control<TextBox>("tbAdress").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Input.InputElement.LostFocusEvent));
+            window.Control<Control>("SensorsForm").ClickText("Применить");
+            window.WaitForLog("Прибор не подтвердил автоматический переход в сервисный режим", 60);
+            window.WaitUntil(() => !window.Control<Grid>("wait_page").IsVisible);
+
+            Assert.Empty(device.Writes());
+            window.Shut();
+        }
+    }
+
+    [AvaloniaFact]
     public void ApplyWithNoEdit_LeavesEveryStoredValue()
     {
         Dictionary<int, int> stored = new Dictionary<int, int>
