@@ -179,6 +179,11 @@ namespace Modbus
             if ((CRC[0] == response[response.Length - 2]) && (CRC[1] == response[response.Length - 1])) { return true; }
             return false;
         }
+        /// <summary>
+        /// How long a reply may keep silent: the port's ReadTimeout, or 1000 ms when that is zero or
+        /// negative (SerialPort uses -1 for infinite).
+        /// </summary>
+        private int ReplyTimeout => sp.ReadTimeout > 0 ? sp.ReadTimeout : 1000;
         private bool GetResponse(ref byte[] response, byte expectedFunction = 0)
         {
             // Holds the same lock as Open and Close, so the port cannot be closed from another
@@ -203,9 +208,7 @@ namespace Modbus
 
                 int cnt = 0;
                 int expectedLength = response.Length;
-                // A ReadTimeout of zero or a negative one (SerialPort uses -1 for infinite) falls
-                // back to 1000 ms of silence between bytes.
-                int byteTimeout = sp.ReadTimeout > 0 ? sp.ReadTimeout : 1000;
+                int byteTimeout = ReplyTimeout;
                 var stopwatch = System.Diagnostics.Stopwatch.StartNew();
                 var overallTimer = System.Diagnostics.Stopwatch.StartNew();
                 // Overall cap on one response: the larger of per-byte timeout plus 2 s and twice
@@ -1383,7 +1386,7 @@ namespace Modbus
                     id_transaction++;
 
                     UDPServer.Connect(endp);
-                    UDPServer.Client.ReceiveTimeout = sp.ReadTimeout > 0 ? sp.ReadTimeout : 1000;
+                    UDPServer.Client.ReceiveTimeout = ReplyTimeout;
                     UDPServer.Send(red, 12);
 
                     byte l = 0;
@@ -1447,7 +1450,7 @@ namespace Modbus
                     id_transaction++;
 
 
-                    UDPServer.Client.ReceiveTimeout = sp.ReadTimeout > 0 ? sp.ReadTimeout : 1000;
+                    UDPServer.Client.ReceiveTimeout = ReplyTimeout;
                     UDPServer.Send(message, 13 + 2 * registers);
 
 
@@ -1501,7 +1504,7 @@ namespace Modbus
                     id_transaction++;
 
 
-                    UDPServer.Client.ReceiveTimeout = sp.ReadTimeout > 0 ? sp.ReadTimeout : 1000;
+                    UDPServer.Client.ReceiveTimeout = ReplyTimeout;
                     UDPServer.Send(message, 13 + 2 * registers);
 
 
