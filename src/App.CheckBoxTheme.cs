@@ -19,9 +19,9 @@ namespace BrasaVia;
 
 public partial class App : Application
 {
-    private partial class CheckBoxThemeFactory
+    private partial class ControlThemeFactory
     {
-        public static object BuildCheckBoxTheme(IServiceProvider e)
+        public static object BuildCheckBoxTheme(IServiceProvider serviceProvider)
         {
             ControlTheme theme = new ControlTheme(typeof(CheckBox));
             theme.Setters.Add(new Setter(TemplatedControl.ForegroundProperty, new ImmutableSolidColorBrush(4294967295U)));
@@ -37,7 +37,7 @@ public partial class App : Application
             // The lambda runs each time a CheckBox applies this theme, so every instance gets its
             // own tree and name scope.
             theme.Setters.Add(new Setter(TemplatedControl.TemplateProperty,
-                new FuncControlTemplate<CheckBox>((control, scope) => (Control)BuildCheckBoxTemplate(scope))));
+                new FuncControlTemplate<CheckBox>((control, scope) => BuildCheckBoxTemplate(scope))));
 
             // Hover only recolours the template part named "border", so renaming that Border
             // breaks this rule and the disabled rule below.
@@ -78,7 +78,7 @@ public partial class App : Application
         /// Builds one instance's visual tree. The names registered here must match the selectors in
         /// BuildCheckBoxTheme.
         /// </summary>
-        public static object BuildCheckBoxTemplate(INameScope scope)
+        public static Control BuildCheckBoxTemplate(INameScope scope)
         {
             Grid grid = new Grid
             {

@@ -21,9 +21,9 @@ namespace BrasaVia
 {
     public partial class App : Avalonia.Application
     {
-        private partial class CheckBoxThemeFactory
+        private partial class ControlThemeFactory
         {
-            public static object BuildRoot(INameScope nameScope)
+            public static Control BuildComboBoxTemplate(INameScope nameScope)
             {
                 var border = new Border();
                 border.Name = "border";

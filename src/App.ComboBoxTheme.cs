@@ -14,8 +14,8 @@ using Avalonia.Styling;
 namespace BrasaVia;
 
 public partial class App : Application {
-    private partial class CheckBoxThemeFactory {
-        public static unsafe object BuildComboBoxTheme(IServiceProvider serviceProvider) {
+    private partial class ControlThemeFactory {
+        public static object BuildComboBoxTheme(IServiceProvider serviceProvider) {
             var theme = new ControlTheme { TargetType = typeof(ComboBox) };
             // Alpha byte 0x00 makes this fully transparent.
             theme.Add(new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFFu)));
@@ -29,9 +29,9 @@ public partial class App : Application {
             theme.Add(new Setter(Layoutable.MinHeightProperty, 20d));
             theme.Add(new Setter(ComboBox.PlaceholderForegroundProperty, new ImmutableSolidColorBrush(0xFF373737u)));
             theme.Add(new Setter(ScrollViewer.HorizontalScrollBarVisibilityProperty, ScrollBarVisibility.Disabled));
-            // The template content is built per control through BuildRoot with the template's name scope.
+            // The template content is built per control through BuildComboBoxTemplate with the template's name scope.
             theme.Add(new Setter(TemplatedControl.TemplateProperty,
-                new FuncControlTemplate<ComboBox>((_, scope) => (Control)BuildRoot(scope))));
+                new FuncControlTemplate<ComboBox>((_, scope) => BuildComboBoxTemplate(scope))));
 
             var nested = new Style { Selector = Selectors.Nesting(null) };
             // Applies to every ComboBox using this theme and overrides the zero border from the

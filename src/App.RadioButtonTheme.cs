@@ -16,7 +16,7 @@ namespace BrasaVia;
 
 public partial class App : Application
 {
-    private partial class CheckBoxThemeFactory
+    private partial class ControlThemeFactory
     {
         public static object BuildRadioButtonTheme(IServiceProvider serviceProvider)
         {
@@ -28,7 +28,7 @@ public partial class App : Application
             theme.Setters.Add(new Setter(TemplatedControl.BorderBrushProperty, new DynamicResourceExtension("ThemeBorderMidBrush")));
             theme.Setters.Add(new Setter(TemplatedControl.BorderThicknessProperty, new DynamicResourceExtension("ThemeBorderThickness")));
             theme.Setters.Add(new Setter(TemplatedControl.TemplateProperty,
-                new FuncControlTemplate<RadioButton>((_, scope) => BuildCheckBoxTemplate2(scope))));
+                new FuncControlTemplate<RadioButton>((_, scope) => BuildRadioButtonTemplate(scope))));
 
             // Both dots start hidden, and only the state styles below reveal them.
             var checkMarkStyle = new Style
@@ -74,7 +74,7 @@ public partial class App : Application
             return theme;
         }
 
-        public static Control BuildCheckBoxTemplate2(INameScope scope)
+        public static Control BuildRadioButtonTemplate(INameScope scope)
         {
             // The Auto column sizes to the 18 px ring, and the star column gives the label the
             // rest.

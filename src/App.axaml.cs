@@ -625,9 +625,9 @@ public partial class App : Application
         // Control themes are registered as deferred entries, so each one is built only when a
         // control of that type first looks it up.
         ResourceDictionary resources = new ResourceDictionary();
-        resources.AddDeferred(typeof(ComboBox), provider => CheckBoxThemeFactory.BuildComboBoxTheme(provider!));
-        resources.AddDeferred(typeof(CheckBox), provider => CheckBoxThemeFactory.BuildCheckBoxTheme(provider!));
-        resources.AddDeferred(typeof(RadioButton), provider => CheckBoxThemeFactory.BuildRadioButtonTheme(provider!));
+        resources.AddDeferred(typeof(ComboBox), provider => ControlThemeFactory.BuildComboBoxTheme(provider!));
+        resources.AddDeferred(typeof(CheckBox), provider => ControlThemeFactory.BuildCheckBoxTheme(provider!));
+        resources.AddDeferred(typeof(RadioButton), provider => ControlThemeFactory.BuildRadioButtonTheme(provider!));
         resources.AddDeferred(typeof(ScrollBar), _ => BuildScrollBarTheme());
         // Resources is assigned before the brush keys are added. The adds go into the same
         // dictionary instance, so the brushes are still available.

@@ -744,7 +744,7 @@ namespace BrasaVia
         }
 
         //Устанавливает выбор порогов по старшему биту их значения
-        private void refresLimitVector()
+        private void refreshLimitVector()
         {
             // Bit 15 of a threshold value selects the threshold direction: 0 or 1 becomes the
             // combo index.

@@ -62,7 +62,7 @@ namespace BrasaVia
                 // When no device is connected and this channel has no loaded values, the
                 // decimal-count box falls back to 1 instead of a stale diskret entry.
                 ipt_Discret.Text = UseUnconnectedSensorDefaults(tTabs) ? "1" : diskret[tTabs, 1].ToString();
-                refresLimitVector();
+                refreshLimitVector();
                 cbBaudCon.SelectedIndex = tTallalin[tDev].lParams[3].intval;
                 int calibrateIndex = Calibrate.SelectedCalibrateIndex;
                 // Calibrate.SelectedCalibrateIndex may be outside 0..3 when nothing is selected.

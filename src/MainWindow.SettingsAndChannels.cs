@@ -319,7 +319,7 @@ namespace BrasaVia
             // value.
             ipt_Discret.Text = UseUnconnectedSensorDefaults(tTabs) ? "1" : diskret[tTabs, 1].ToString();
 
-            refresLimitVector();
+            refreshLimitVector();
         }
 
         private string GetNativeChannelUnit(int channel)

@@ -114,7 +114,7 @@ public partial class GlanguageDataModel
         // stay valid whatever directory the process was started from.
         string basePath = System.AppContext.BaseDirectory;
         // Language 폴더에 모든 언어 파일 로드
-        string langFolder = __glhelpre.ResolveFolder(basePath, "Lange", "Language");
+        string langFolder = LanguageFileResolver.ResolveFolder(basePath, "Lange", "Language");
         string langMenuJson = Path.Combine(langFolder, "menu.json");
         string langPath = Path.Combine(basePath, "Language/menu.json");
 
@@ -124,29 +124,29 @@ public partial class GlanguageDataModel
         languageList = ((JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(File.ReadAllText(langMenuJson)) != null) ? JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(File.ReadAllText(langMenuJson)) : JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(File.ReadAllText(langPath)));
 
         string basePath2 = System.AppContext.BaseDirectory;
-        string statusHeaderPath = __glhelpre.ResolveFile(basePath2, "Lange/StatusHeaderControls.json");
+        string statusHeaderPath = LanguageFileResolver.ResolveFile(basePath2, "Lange/StatusHeaderControls.json");
         string langPath2 = Path.Combine(basePath2, "Language/StatusHeaderControls.json");
         // This uses the same null-only fallback as languageList, but the primary path comes from
         // ResolveFile with a relative file path, not from ResolveFolder plus Path.Combine.
         StatusHeaderControls = ((JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(statusHeaderPath)) != null) ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(statusHeaderPath)) : JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(langPath2)));
 
         string basePath4 = System.AppContext.BaseDirectory;
-        string manageUnitsPath = __glhelpre.ResolveFile(basePath4, "Lange/ManageUnitsControls.json");
+        string manageUnitsPath = LanguageFileResolver.ResolveFile(basePath4, "Lange/ManageUnitsControls.json");
         string langPath4 = Path.Combine(basePath4, "Language/ManageUnitsControls.json");
         ManageUnitsControls = ((JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(manageUnitsPath)) != null) ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(manageUnitsPath)) : JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(langPath4)));
 
         string basePath6 = System.AppContext.BaseDirectory;
-        string logPath = __glhelpre.ResolveFile(basePath6, "Lange/LogUC.json");
+        string logPath = LanguageFileResolver.ResolveFile(basePath6, "Lange/LogUC.json");
         string langPath6 = Path.Combine(basePath6, "Language/LogUC.json");
         LogUC = ((JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(logPath)) != null) ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(logPath)) : JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(langPath6)));
 
         string basePath7 = System.AppContext.BaseDirectory;
-        string settingsPath = __glhelpre.ResolveFile(basePath7, "Lange/SettingsControls.json");
+        string settingsPath = LanguageFileResolver.ResolveFile(basePath7, "Lange/SettingsControls.json");
         string langPath7 = Path.Combine(basePath7, "Language/SettingsControls.json");
         SettingsControls = ((JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(settingsPath)) != null) ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(settingsPath)) : JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(langPath7)));
 
         string basePath9 = System.AppContext.BaseDirectory;
-        string infoPath = __glhelpre.ResolveFile(basePath9, "Lange/Info.json");
+        string infoPath = LanguageFileResolver.ResolveFile(basePath9, "Lange/Info.json");
         string langPath9 = Path.Combine(basePath9, "Language/Info.json");
         Info = ((JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(infoPath)) != null) ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(infoPath)) : JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(langPath9)));
     }

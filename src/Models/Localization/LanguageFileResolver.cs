@@ -2,7 +2,7 @@ using System.IO;
 
 namespace BrasaVia.Models.Localization;
 
-internal static class __glhelpre
+internal static class LanguageFileResolver
 {
     /// <summary>
     /// The preferred folder under basePath when it exists, else the fallback folder.
