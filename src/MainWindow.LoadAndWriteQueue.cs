@@ -134,7 +134,7 @@ namespace BrasaVia
                     bConn = false;
                     connectedDeviceIndex = null;
                     HideSensorChannels();
-                    ((ContentControl)btnStart).Content = "Старт";
+                    btnStart.Content = "Старт";
                     printLog("Отключение перед переключением оборудования", Brushes.Gold);
                 }
 
@@ -492,8 +492,8 @@ namespace BrasaVia
             if (mb.sp.IsOpen && !mb.Close())
                 printLog(mb.modbusStatus, Brushes.DarkRed);
 
-            ((ContentControl)btnStart).Content = "Старт";
-            ((InputElement)btnStart).IsEnabled = true;
+            btnStart.Content = "Старт";
+            btnStart.IsEnabled = true;
             ShowUnconnectedChannelTabs();
             tbGazFormula.Text = "Нет подключения";
             tbUnit.Text = string.Empty;
@@ -525,7 +525,7 @@ namespace BrasaVia
                     if (tTallalin[devIndex].lParams[tTallalin[devIndex].findName("С" + (channel + 1) + ".  Формула газа")].strval == null) return;
 
                     // Берём значение концентрации из параметра .intval (точность, например, "F2")
-                    int conc = (int)tTallalin[devIndex].lParams[tTallalin[devIndex].findName("С" + (channel + 1) + ".  Измеренная концентрация")].intval;
+                    int conc = tTallalin[devIndex].lParams[tTallalin[devIndex].findName("С" + (channel + 1) + ".  Измеренная концентрация")].intval;
                     // The raw integer is scaled down by the channel's decimal digits. Example: raw
                     // 1234 with 2 digits gives 12.34.
                     double df = conc / Math.Pow(10, diskret[channel, 0]);

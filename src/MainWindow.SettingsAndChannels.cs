@@ -442,8 +442,7 @@ namespace BrasaVia
         {
             dialog _dialog = new dialog();
             _dialog.SetMessage(title, content);
-            var x = await _dialog.ShowDialog<bool>(this);
-            return x;
+            return await _dialog.ShowDialog<bool>(this);
         }
 
 

@@ -576,8 +576,7 @@ namespace Modbus
                 sp.DiscardInBuffer();
                 byte[] msg = new byte[13];
                 byte[] response = new byte[8];
-                byte[] temp = new byte[4];
-                temp = BitConverter.GetBytes(value);
+                byte[] temp = BitConverter.GetBytes(value);
                 msg[6] = 4;
                 // Not inverse: low word first, each word big-endian. For 0x11223344 the wire order
                 // is 33 44 11 22. Inverse gives plain big-endian: 11 22 33 44.
@@ -1081,8 +1080,8 @@ namespace Modbus
             buffer[1] = fc;
             buffer[2] = (byte)(registr >> 8);
             buffer[3] = (byte)(registr);
-            buffer[4] = (byte)(0);
-            buffer[5] = (byte)(1);
+            buffer[4] = 0;
+            buffer[5] = 1;
 
             GetCRC(buffer, ref CRC);
 

@@ -49,7 +49,7 @@ namespace BrasaVia.library
         public byte Adress = 1;
 
         /// <summary>Команда сохранения калибровки в сенсоре (записывается в HOLD 0x000D).</summary>
-        private const short CALIB_SAVE = unchecked((short)0x7294);
+        private const short CALIB_SAVE = 0x7294;
         /// <summary>
         /// As a 16-bit word 0xFACD is 64205, and the traces in setRange and setSpan log it in that
         /// form.
@@ -259,7 +259,7 @@ namespace BrasaVia.library
             // Example: if the last word is at pos 5, six registers are read starting at address
             // "group".
             short[] val = new short[ncanal + 1];
-            if (!mb.SendFc3(Adress, (ushort)group, (ushort)(ncanal + 1), ref val, cmd, "Группа: " + group))
+            if (!mb.SendFc3(Adress, group, (ushort)(ncanal + 1), ref val, cmd, "Группа: " + group))
                 return false;
             uint tmp;
             for (int i = 0; i < tParam; i++)
@@ -829,11 +829,11 @@ namespace BrasaVia.library
             if (!PortOpen()) return false;
             if (!mb.write1reg(Adress, REG_CALIB_MODE, (short)type, "Тип"))
             {
-                Step($"0x000D=0x{(ushort)type:X4} ОШИБКА: " + mb.modbusStatus);
+                Step($"0x000D=0x{type:X4} ОШИБКА: " + mb.modbusStatus);
                 LastCalibTrace = trace.ToString();
                 return false;
             }
-            Step($"0x000D=0x{(ushort)type:X4} OK: " + mb.modbusStatus + $" — ждём замер {typeSettleMs}мс");
+            Step($"0x000D=0x{type:X4} OK: " + mb.modbusStatus + $" — ждём замер {typeSettleMs}мс");
             Thread.Sleep(typeSettleMs);
             if (!PortOpen()) return false;
             if (!mb.write1reg(Adress, REG_CALIB_MODE, CALIB_SAVE, "Применить калибровку"))

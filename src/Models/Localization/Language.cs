@@ -50,24 +50,24 @@ public partial class Language
     /// </summary>
     public static Language CreateDefault()
     {
-        Language result = new Language();
-        langItem[] array = new langItem[2];
-        langItem obj = new langItem
+        return new Language
         {
-            langID = "1",
-            langName = "English",
-            lang = "en-US"
+            languageList = new[]
+            {
+                new langItem
+                {
+                    langID = "1",
+                    langName = "English",
+                    lang = "en-US"
+                },
+                new langItem
+                {
+                    langID = "2",
+                    langName = "한국어",
+                    lang = "ko-KR"
+                }
+            }
         };
-        langItem obj2 = new langItem
-        {
-            langID = "2",
-            langName = "한국어",
-            lang = "ko-KR"
-        };
-        array[0] = obj;
-        array[1] = obj2;
-        result.languageList = array;
-        return result;
     }
 }
 
@@ -123,31 +123,26 @@ public partial class GlanguageDataModel
         // body). A missing file, or a JSON syntax error, throws out of the constructor instead.
         languageList = ((JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(File.ReadAllText(langMenuJson)) != null) ? JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(File.ReadAllText(langMenuJson)) : JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(File.ReadAllText(langPath)));
 
-        string basePath2 = System.AppContext.BaseDirectory;
-        string statusHeaderPath = LanguageFileResolver.ResolveFile(basePath2, "Lange/StatusHeaderControls.json");
-        string langPath2 = Path.Combine(basePath2, "Language/StatusHeaderControls.json");
+        string statusHeaderPath = LanguageFileResolver.ResolveFile(basePath, "Lange/StatusHeaderControls.json");
+        string statusHeaderFallbackPath = Path.Combine(basePath, "Language/StatusHeaderControls.json");
         // This uses the same null-only fallback as languageList, but the primary path comes from
         // ResolveFile with a relative file path, not from ResolveFolder plus Path.Combine.
-        StatusHeaderControls = ((JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(statusHeaderPath)) != null) ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(statusHeaderPath)) : JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(langPath2)));
+        StatusHeaderControls = ((JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(statusHeaderPath)) != null) ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(statusHeaderPath)) : JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(statusHeaderFallbackPath)));
 
-        string basePath4 = System.AppContext.BaseDirectory;
-        string manageUnitsPath = LanguageFileResolver.ResolveFile(basePath4, "Lange/ManageUnitsControls.json");
-        string langPath4 = Path.Combine(basePath4, "Language/ManageUnitsControls.json");
-        ManageUnitsControls = ((JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(manageUnitsPath)) != null) ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(manageUnitsPath)) : JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(langPath4)));
+        string manageUnitsPath = LanguageFileResolver.ResolveFile(basePath, "Lange/ManageUnitsControls.json");
+        string manageUnitsFallbackPath = Path.Combine(basePath, "Language/ManageUnitsControls.json");
+        ManageUnitsControls = ((JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(manageUnitsPath)) != null) ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(manageUnitsPath)) : JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(manageUnitsFallbackPath)));
 
-        string basePath6 = System.AppContext.BaseDirectory;
-        string logPath = LanguageFileResolver.ResolveFile(basePath6, "Lange/LogUC.json");
-        string langPath6 = Path.Combine(basePath6, "Language/LogUC.json");
-        LogUC = ((JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(logPath)) != null) ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(logPath)) : JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(langPath6)));
+        string logPath = LanguageFileResolver.ResolveFile(basePath, "Lange/LogUC.json");
+        string logFallbackPath = Path.Combine(basePath, "Language/LogUC.json");
+        LogUC = ((JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(logPath)) != null) ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(logPath)) : JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(logFallbackPath)));
 
-        string basePath7 = System.AppContext.BaseDirectory;
-        string settingsPath = LanguageFileResolver.ResolveFile(basePath7, "Lange/SettingsControls.json");
-        string langPath7 = Path.Combine(basePath7, "Language/SettingsControls.json");
-        SettingsControls = ((JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(settingsPath)) != null) ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(settingsPath)) : JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(langPath7)));
+        string settingsPath = LanguageFileResolver.ResolveFile(basePath, "Lange/SettingsControls.json");
+        string settingsFallbackPath = Path.Combine(basePath, "Language/SettingsControls.json");
+        SettingsControls = ((JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(settingsPath)) != null) ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(settingsPath)) : JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(settingsFallbackPath)));
 
-        string basePath9 = System.AppContext.BaseDirectory;
-        string infoPath = LanguageFileResolver.ResolveFile(basePath9, "Lange/Info.json");
-        string langPath9 = Path.Combine(basePath9, "Language/Info.json");
-        Info = ((JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(infoPath)) != null) ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(infoPath)) : JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(langPath9)));
+        string infoPath = LanguageFileResolver.ResolveFile(basePath, "Lange/Info.json");
+        string infoFallbackPath = Path.Combine(basePath, "Language/Info.json");
+        Info = ((JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(infoPath)) != null) ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(infoPath)) : JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(infoFallbackPath)));
     }
 }
