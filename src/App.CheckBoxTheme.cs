@@ -24,11 +24,11 @@ public partial class App : Application
         public static object BuildCheckBoxTheme(IServiceProvider serviceProvider)
         {
             ControlTheme theme = new ControlTheme(typeof(CheckBox));
-            theme.Setters.Add(new Setter(TemplatedControl.ForegroundProperty, new ImmutableSolidColorBrush(4294967295U)));
+            theme.Setters.Add(new Setter(TemplatedControl.ForegroundProperty, new ImmutableSolidColorBrush(0xFFFFFFFFu)));
             theme.Setters.Add(new Setter(TemplatedControl.FontWeightProperty, FontWeight.Bold));
             theme.Setters.Add(new Setter(TemplatedControl.FontSizeProperty, 11.0));
-            theme.Setters.Add(new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(16777215U)));
-            theme.Setters.Add(new Setter(TemplatedControl.BorderBrushProperty, new ImmutableSolidColorBrush(4283782485U)));
+            theme.Setters.Add(new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFFu)));
+            theme.Setters.Add(new Setter(TemplatedControl.BorderBrushProperty, new ImmutableSolidColorBrush(0xFF555555u)));
             theme.Setters.Add(new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(2.0, 2.0, 2.0, 2.0)));
             theme.Setters.Add(new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(5.0, 5.0, 5.0, 5.0)));
             theme.Setters.Add(new Setter(TemplatedControl.PaddingProperty, new Thickness(4.0, 0.0, 0.0, 0.0)));
@@ -42,7 +42,7 @@ public partial class App : Application
             // Hover only recolours the template part named "border", so renaming that Border
             // breaks this rule and the disabled rule below.
             Style pointerOverStyle = new Style(x => x.Nesting().Class(":pointerover").Template().OfType<Border>().Name("border"));
-            pointerOverStyle.Setters.Add(new Setter(Border.BorderBrushProperty, new ImmutableSolidColorBrush(4284769380U)));
+            pointerOverStyle.Setters.Add(new Setter(Border.BorderBrushProperty, new ImmutableSolidColorBrush(0xFF646464u)));
             theme.Children.Add(pointerOverStyle);
 
             // Both marks start hidden, so an unchecked box shows neither. The state rules that
@@ -115,7 +115,7 @@ public partial class App : Application
             // Stretch.Uniform scales this path to fit 11 by 10, so its absolute coordinates do not
             // set its size or position.
             checkMark.SetValue(Path.DataProperty, Geometry.Parse("M 1145.607177734375,430 C1145.607177734375,430 1141.449951171875,435.0772705078125 1141.449951171875,435.0772705078125 1141.449951171875,435.0772705078125 1139.232177734375,433.0999755859375 1139.232177734375,433.0999755859375 1139.232177734375,433.0999755859375 1138,434.5538330078125 1138,434.5538330078125 1138,434.5538330078125 1141.482177734375,438 1141.482177734375,438 1141.482177734375,438 1141.96875,437.9375 1141.96875,437.9375 1141.96875,437.9375 1147,431.34619140625 1147,431.34619140625 1147,431.34619140625 1145.607177734375,430 1145.607177734375,430 z"), BindingPriority.Template);
-            checkMark.SetValue(Shape.FillProperty, new ImmutableSolidColorBrush(4294551589U), BindingPriority.Template);
+            checkMark.SetValue(Shape.FillProperty, new ImmutableSolidColorBrush(0xFFF9A825u), BindingPriority.Template);
             // Pinned left to right, so the tick is not mirrored when the control sits in a
             // right-to-left layout.
             checkMark.SetValue(Visual.FlowDirectionProperty, FlowDirection.LeftToRight, BindingPriority.Template);

@@ -453,9 +453,9 @@ namespace BrasaVia
                 printLog("Невозможно сбросить изменения: прибор не подключён", Brushes.IndianRed);
                 return;
             }
-            // Each channel's group number starts at 8192 and steps by 256, so channel 2 reads
-            // group 8192 + 512 = 8704. btn_Apply writes to the same numbering.
-            ushort activeGroup = (ushort)(8192 + 256 * tTabs);
+            // Each channel's group is its sensor register block, so channel 2 reads group
+            // 0x2200. btn_Apply writes to the same numbering.
+            ushort activeGroup = arSensorRegs[tTabs];
             printLog("Чтение фактических параметров из прибора", Brushes.Azure);
             // ReadGroup refuses to start while the worker is busy, so it waits for any running
             // cycle to finish first. The connection is then checked again because it may have
@@ -480,7 +480,7 @@ namespace BrasaVia
                 return;
             }
             printLog("Запись параметров", Brushes.Azure);
-            group_write = (ushort)(8192 + 256 * tTabs);
+            group_write = arSensorRegs[tTabs];
             // Nothing is written when any field on the channel fails to parse. DebugStr then holds
             // the first error, or is empty for a generic message.
             if (setIntVal(tTabs))

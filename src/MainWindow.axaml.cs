@@ -138,7 +138,7 @@ namespace BrasaVia
                 LogCalibrationStep("запись HOLD 0x0005 = 128 (0x0080) — разрешить запись");
                 // Register 5 set to 0x80 allows writes. The result is trusted only after readState
                 // confirms ServiceMode, not merely because the write succeeded.
-                if (!mb.write1reg(tTallalin[tDev].Adress, 5, 128, "Автоматический переход в сервисный режим", true))
+                if (!mb.write1reg(tTallalin[tDev].Adress, Tallalin.REG_STATE, 128, "Автоматический переход в сервисный режим", true))
                 {
                     LogCalibrationStep($"HOLD 0x0005 = 128: ошибка — {mb.modbusStatus}", true);
                     return false;
@@ -183,7 +183,7 @@ namespace BrasaVia
                 LogCalibrationStep("запись HOLD 0x0005 = 0 (0x0000) — запретить запись, рабочий режим");
                 // A failed write does not end the method. It is counted as one attempt and the
                 // loop goes round, keeping the error text for the final message.
-                if (!mb.write1reg(tTallalin[tDev].Adress, 5, 0, "Автоматический возврат в рабочий режим", true))
+                if (!mb.write1reg(tTallalin[tDev].Adress, Tallalin.REG_STATE, 0, "Автоматический возврат в рабочий режим", true))
                 {
                     lastError = mb.modbusStatus;
                     LogCalibrationStep($"HOLD 0x0005 = 0: ошибка — {lastError}", true);
@@ -241,7 +241,7 @@ namespace BrasaVia
                     // Register 5 takes 0x80 for service mode and 0 for work mode, the same values
                     // used by the automatic switch.
                     if (tMode == WorkMode.SERVICE_MODE) wModeVal = 0x80;
-                    if (!mb.write1reg(tTallalin[tDev].Adress, 5, wModeVal, "Переход в режим", true))
+                    if (!mb.write1reg(tTallalin[tDev].Adress, Tallalin.REG_STATE, wModeVal, "Переход в режим", true))
                     {
                         err_string = mb.modbusStatus;
                         worker.ReportProgress(0);
@@ -639,9 +639,9 @@ namespace BrasaVia
                     bool calibrationOk = stopOnly || cancelGasCalibration
                         ? tTallalin[tDev].exitCalib(mb)
                         : applyGain
-                            ? tTallalin[tDev].applyGasCalibration(25796, tCalibVal, tTabs, mb, calibrationStepLogger)
+                            ? tTallalin[tDev].applyGasCalibration((ushort)Code.CALIB_GAS_CONC, tCalibVal, tTabs, mb, calibrationStepLogger)
                             : startGain
-                                ? tTallalin[tDev].startGasCalibration(25796, tCalibVal, tTabs, mb, calibrationStepLogger)
+                                ? tTallalin[tDev].startGasCalibration((ushort)Code.CALIB_GAS_CONC, tCalibVal, tTabs, mb, calibrationStepLogger)
                                 : confirmGain
                                     ? tTallalin[tDev].confirmGasCalibration(mb, calibrationStepLogger)
                                     : tTallalin[tDev].setCalib((ushort)tCode, tCalibVal, tTabs, mb,

@@ -61,7 +61,7 @@ namespace BrasaVia.library
         /// </summary>
         private const ushort REG_SENS_UP_DISP = 0x3013;
         /// <summary>Регистр состояния — HOLD 0x0005.</summary>
-        private const ushort REG_STATE = 0x0005;
+        internal const ushort REG_STATE = 0x0005;
         /// <summary>Режим калибровки — HOLD 0x0D = 13.</summary>
         private const ushort REG_CALIB_MODE = 0x000D;
         /// <summary>Номер калибруемого сенсора (0..3) — HOLD 0x0F = 15.</summary>
@@ -524,9 +524,9 @@ namespace BrasaVia.library
             // Cleared at the start so a failed run never keeps the flag from a previous run.
             CalibrationSaveAcknowledged = false;
             LastCalibTrace = string.Empty;
-            // 6237 selects zero calibration. Here it only changes the log texts; the value itself
-            // is written to 0x000D like any other type.
-            bool isZeroCalibration = type == 6237;
+            // CALIB_GAS_ZERO (6237) selects zero calibration. Here it only changes the log texts;
+            // the value itself is written to 0x000D like any other type.
+            bool isZeroCalibration = type == (ushort)MainWindow.Code.CALIB_GAS_ZERO;
             // HOLD 0x000F: выбранный датчик, нумерация с 0 (0..3).
             if (!WriteCalibrationStep(mb, REG_SENSOR_NUM, (short)nsens,
                     $"номер канала {nsens + 1} (нумерация с 0)", logStep)) return false;
