@@ -1,21 +1,13 @@
-using System;
-using System.IO;
-using System.IO.Ports;
-using System.Net.Sockets;
-using System.Threading.Channels;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using Newtonsoft.Json;
 
 namespace BrasaVia
 {

@@ -1,17 +1,4 @@
 using Avalonia.Controls;
-using System.IO.Ports;
-using Avalonia.Threading;
-using System.Net.Sockets;
-using System.Xml.Serialization;
-using System.Text.Json;
-using Avalonia.Interactivity;
-using Avalonia.Input;
-using XmlSerializer = System.Xml.Serialization.XmlSerializer;
-using Avalonia.Media;
-using Avalonia.LogicalTree;
-using Avalonia.Media.Immutable;
-using System.Text.Json.Serialization;
-using Avalonia.Platform;
 
 namespace BrasaVia
 {

@@ -1,23 +1,14 @@
 using System;
-using Newtonsoft.Json;
-using System.Linq;
 using BrasaVia.library;
-using System.Windows.Input;
 using System.Threading.Tasks;
 using System.IO.Ports;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading;
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
-using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
-using Avalonia.Layout;
-using Avalonia.Collections;
-using BrasaVia.Properties;
-using AvaloniaColor = Avalonia.Media.Color;
 
 namespace BrasaVia
 {

@@ -2,22 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.IO.Ports;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using Avalonia.Media.Imaging;
-using Avalonia.Platform;
-using Avalonia.Rendering.Composition;
-using Avalonia.Threading;
 using BrasaVia.library;
-using Modbus;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace BrasaVia
 {

@@ -1,15 +1,8 @@
 using Avalonia.Controls;
-using Avalonia.Input;
 using Avalonia.Interactivity;
 using System;
-using System.IO.Ports;
 using Avalonia.Media;
-using Avalonia.Markup.Xaml;
-using System.Collections.Generic;
-using Avalonia.Threading;
 using System.Threading.Tasks;
-using BrasaVia.library;
-using System.Linq;
 using System.Globalization;
 
 namespace BrasaVia

@@ -1,17 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Interactivity;
-using Avalonia.Media;
 using Avalonia.Threading;
-using System.Threading;
 using System.Threading.Tasks;
-using BrasaVia.library;
 using System.IO.Ports;
-using Avalonia.Media.Imaging;
 
 namespace BrasaVia
 {

@@ -3,8 +3,6 @@ using System.Threading;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using System.Collections.Generic;
-using Avalonia.Input;
-using Avalonia.Input.Platform;
 using Avalonia.Media;
 
 using System.ComponentModel;

@@ -2,11 +2,8 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using System.Globalization;
-using System.Timers;
 using Avalonia.Media;
-using Avalonia.Media.Immutable;
 using static BrasaVia.MainWindow;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System;
 

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using System.IO.Ports;
 using System.IO;
-using System.Runtime.CompilerServices;
 
 namespace BrasaVia.Properties {
     public class Settings

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using BrasaVia.library;
 using Modbus;
 using System.Xml.Serialization;
 
