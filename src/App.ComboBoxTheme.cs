@@ -26,7 +26,8 @@ public partial class App : Application {
             theme.Add(new Setter(Layoutable.MinHeightProperty, 20d));
             theme.Add(new Setter(ComboBox.PlaceholderForegroundProperty, new ImmutableSolidColorBrush(0xFF373737u)));
             theme.Add(new Setter(ScrollViewer.HorizontalScrollBarVisibilityProperty, ScrollBarVisibility.Disabled));
-            // The template content is built per control through BuildComboBoxTemplate with the template's name scope.
+            // The template content is built per control through BuildComboBoxTemplate with the
+            // template's name scope.
             theme.Add(new Setter(TemplatedControl.TemplateProperty,
                 new FuncControlTemplate<ComboBox>((_, scope) => BuildComboBoxTemplate(scope))));
 
