@@ -920,8 +920,7 @@ namespace BrasaVia.library
                 double scale = Math.Pow(10, diskret[i, 0]);
                 // Each channel uses four words: state, then a 32-bit unsigned concentration with
                 // the high word first.
-                uint tmp = (uint)(((ushort)val[1 + 4 * i]) << 16 | (ushort)val[2 + 4 * i]);
-                concSensor[i] = tmp / scale;
+                concSensor[i] = (uint)(((ushort)val[1 + 4 * i]) << 16 | (ushort)val[2 + 4 * i]) / scale;
 
                 // For mg/m3 channels the main value comes from a separate pair of input registers,
                 // 0x0141 plus 0x10 per channel, scaled with the mg/m3 decimal places.
@@ -930,8 +929,7 @@ namespace BrasaVia.library
                     short[] mg = new short[2];
                     if (!mb.SendFc3(Adress, (ushort)(0x0141 + (i * 0x10)), 2, ref mg, 0x04, "Концентрация мг/м3"))
                         return false;
-                    uint tmp2 = (uint)(((ushort)mg[0]) << 16 | (ushort)mg[1]);
-                    concMain[i] = tmp2 / Math.Pow(10, diskret[i, 1]);
+                    concMain[i] = (uint)(((ushort)mg[0]) << 16 | (ushort)mg[1]) / Math.Pow(10, diskret[i, 1]);
                 }
                 else
                 {
