@@ -316,7 +316,7 @@ namespace BrasaVia
                 return;
             }
 
-            Button _block = (Button)sender;
+            Button sensorButton = (Button)sender;
             Button[] btns = { btn_Sensor0, btn_Sensor1, btn_Sensor2, btn_Sensor3 };
             TestCalibrate.Classes.Remove("active");
 
@@ -324,17 +324,17 @@ namespace BrasaVia
             // current test is stopped for the channel that started it.
             btn_CancelCalibrate(sender, e);
             foreach (var btn in btns) { btn.Classes.Remove("active"); }
-            _block.Classes.Add("active");
+            sensorButton.Classes.Add("active");
 
-            SelectedCalibrate = _block.Content?.ToString() ?? string.Empty;
-            SelectedCalibrateIndex = Array.IndexOf(btns, _block);
+            SelectedCalibrate = sensorButton.Content?.ToString() ?? string.Empty;
+            SelectedCalibrateIndex = Array.IndexOf(btns, sensorButton);
             if (mf != null && SelectedCalibrateIndex >= 0)
             {
-                var adv = mf.tTallalin[mf.tDev];
+                var device = mf.tTallalin[mf.tDev];
 
                 // единица измерения + текущая концентрация
-                tbUnit.Text = string.IsNullOrWhiteSpace(adv.units[SelectedCalibrateIndex]) ? "%НКПР" : adv.units[SelectedCalibrateIndex];
-                tbConc.Text = adv.concs_sens[SelectedCalibrateIndex].ToString("F" + mf.diskret[SelectedCalibrateIndex, 0]);
+                tbUnit.Text = string.IsNullOrWhiteSpace(device.units[SelectedCalibrateIndex]) ? "%НКПР" : device.units[SelectedCalibrateIndex];
+                tbConc.Text = device.concs_sens[SelectedCalibrateIndex].ToString("F" + mf.diskret[SelectedCalibrateIndex, 0]);
 
                 SetCalibrationScale(mf.diskret[SelectedCalibrateIndex, 0]);
             }
